@@ -1,0 +1,351 @@
+using System;
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Threading;
+using Oblatix.ManicTime.Client.Main.Views;
+using Oblatix.ManicTime.Client.Views;
+using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Common.Core;
+using Oblatix.ManicTime.Common.Localization;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Logging;
+using ClientPlugins.Timelines.ExchangeCalendar;
+using Oblatix.ManicTime.Plugins.Timelines;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
+{
+	public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEditorWizardState>
+	{
+		readonly ITimelineFactory timelineFactory;
+		readonly Office365Authentication authentication;
+		readonly Office365Credentials credentials;
+		readonly Office365CalendarService office365Calendar;
+		bool clearTokenCache;
+		string updateInterval;
+		string title;
+		bool connectionStatusVisible;
+		bool isAuthSuccess;
+		Exception error;
+		bool noCalendarsSelectedMessageVisible;
+		string connectionErrorHelpTopic;
+		bool calendarListVisible;
+		Office365CalendarViewModelItem[] calendarList;
+		CancellationTokenSource cancellationTokenSource;
+
+		public DelegateCommand TestConnectionCommand { get; set; }
+
+		public string UpdateInterval
+		{
+			get { return updateInterval; }
+			set
+			{
+				if (updateInterval == value)
+					return;
+				updateInterval = value;
+				OnPropertyChanged(nameof(UpdateInterval));
+			}
+		}
+
+		public string Title
+		{
+			get { return title; }
+			set
+			{
+				if (title == value)
+					return;
+				title = value;
+				OnPropertyChanged(nameof(Title));
+			}
+		}
+
+		public bool ConnectionStatusVisible
+		{
+			get { return connectionStatusVisible; }
+			set
+			{
+				if (connectionStatusVisible == value)
+					return;
+				connectionStatusVisible = value;
+				OnPropertyChanged(nameof(ConnectionStatusVisible));
+			}
+		}
+
+		public bool IsAuthSuccess
+		{
+			get { return isAuthSuccess; }
+			set
+			{
+				if (isAuthSuccess == value)
+					return;
+				isAuthSuccess = value;
+				OnPropertyChanged(nameof(IsAuthSuccess));
+			}
+		}
+
+		public Exception Error
+		{
+			get { return error; }
+			set
+			{
+				if (error == value)
+					return;
+				error = value;
+				OnPropertyChanged(nameof(Error));
+			}
+		}
+
+		public bool NoCalendarsSelectedMessageVisible
+		{
+			get { return noCalendarsSelectedMessageVisible; }
+			set
+			{
+				if (noCalendarsSelectedMessageVisible == value)
+					return;
+				noCalendarsSelectedMessageVisible = value;
+				OnPropertyChanged(nameof(NoCalendarsSelectedMessageVisible));
+			}
+		}
+
+		public string ConnectionErrorHelpTopic
+		{
+			get { return connectionErrorHelpTopic; }
+			set
+			{
+				if (connectionErrorHelpTopic == value)
+					return;
+				connectionErrorHelpTopic = value;
+				OnPropertyChanged(nameof(ConnectionErrorHelpTopic));
+			}
+		}
+
+		public bool CalendarListVisible
+		{
+			get { return calendarListVisible; }
+			set
+			{
+				if (calendarListVisible == value)
+					return;
+				calendarListVisible = value;
+				OnPropertyChanged(nameof(CalendarListVisible));
+			}
+		}
+
+		public Office365CalendarViewModelItem[] CalendarList
+		{
+			get { return calendarList; }
+			set
+			{
+				if (calendarList == value)
+					return;
+				calendarList = value;
+				OnPropertyChanged(nameof(CalendarList));
+			}
+		}
+
+		public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, Office365Credentials credentials,
+			Office365Authentication authentication, Office365CalendarService office365CalenderService)
+		{
+			this.timelineFactory = timelineFactory;
+			this.credentials = credentials;
+			this.authentication = authentication;
+			this.office365Calendar = office365CalenderService;
+
+			Name = Translation.Current["Add Exchange calendar"];
+			Title = Translation.Current["Add Exchange calendar"];
+			UpdateInterval = "900";
+			HelpTopic = WebTopics.HelpAddExchangeTimeline;
+
+			IsAuthSuccess = false;
+
+			TestConnectionCommand = new DelegateCommand(TestConnection)
+			{
+				CanExecute = true
+			};
+			ConnectionErrorHelpTopic = WebTopics.AuthenticationIssues;
+		}
+
+		public override void OnViewLoaded(bool isReloaded)
+		{
+			base.OnViewLoaded(isReloaded);
+
+			if (!(State.EditedTimeline == null))
+			{
+				Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["Exchange calendar"] : State.EditedTimeline.DisplayName;
+				TimeSpan updateInterval = State.EditedTimeline.UpdateInterval;
+				UpdateInterval = updateInterval.TotalSeconds.ToString(CultureInfo.InvariantCulture);
+				ExchangeCalendarTimeline editedTimeline = (ExchangeCalendarTimeline)State.EditedTimeline;
+				if (editedTimeline.AccessToken != null)
+				{
+					credentials.SetGlobalCredentialsFromTimelineOptions(editedTimeline);
+				}
+				clearTokenCache = true;
+				TestConnection();
+				TestConnectionCommand.CanExecute = false;
+			}
+		}
+
+		async void TestConnection()
+		{
+			Error = null;
+			ConnectionStatusVisible = false;
+			NoCalendarsSelectedMessageVisible = false;
+			try
+			{
+				IsRefreshing = true;
+				cancellationTokenSource = new CancellationTokenSource();
+				ShowCancelButton = true;
+
+				await authentication.RefreshTokenSilentlyAsync(!clearTokenCache, cancellationTokenSource.Token).ConfigureAwait(false);
+				await ConnectToCalendarAndBuildCalendarsList().ConfigureAwait(false);
+
+				IsAuthSuccess = true;
+			}
+			catch (Exception x)
+			{
+				Error = x;
+				Application.Current.Dispatcher.Invoke((Func<bool>)ServiceErrorDialog);
+				ApplicationLog.WriteError(x);
+				ConnectionStatusVisible = true;
+				CalendarListVisible = false;
+				IsAuthSuccess = false;
+			}
+			finally
+			{
+				ShowCancelButton = false;
+				IsRefreshing = false;
+				cancellationTokenSource = null;
+			}
+		}
+
+		async Task ConnectToCalendarAndBuildCalendarsList()
+		{
+			ExchangeCalendarTimeline editedTimeline = (ExchangeCalendarTimeline)State.EditedTimeline;
+			Office365CalendarViewModelItem[] viewModelItems = await office365Calendar.GetCalendarViewModelItems();
+			CalendarList = viewModelItems;
+			if (!(editedTimeline == null) && !(editedTimeline.SelectedCalendars == null))
+			{
+				viewModelItems.Each(a =>
+				{
+					if (editedTimeline.SelectedCalendars.Contains(a.Id))
+						a.IsChecked = true;
+				});
+			}
+
+			CalendarListVisible = true;
+		}
+
+		int GetSelectedColor()
+		{
+			if (!(State.EditedTimeline == null))
+			{
+				return ((ExchangeCalendarTimeline)State.EditedTimeline).Color;
+			}
+
+			return ColorHelper.RgbValuesToColor(190, 171, 170);
+		}
+
+		bool SaveConfiguration()
+		{
+			try
+			{
+				ExchangeCalendarTimeline editedTimeline2;
+				if (State.EditedTimeline == null)
+				{
+					editedTimeline2 = (ExchangeCalendarTimeline)timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.PluginTypeName, ExchangeCalendarLoaderPluginConstants.PluginTypeName);
+					editedTimeline2.SourceTypeName = ExchangeCalendarLoaderPluginConstants.PluginTypeName;
+				}
+				else
+				{
+					editedTimeline2 = (ExchangeCalendarTimeline)State.EditedTimeline;
+				}
+
+				editedTimeline2.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["Exchange Calendar"];
+				editedTimeline2.UpdateInterval = TimeSpan.FromSeconds((long)(string.IsNullOrEmpty(UpdateInterval) ? 900 : int.Parse(UpdateInterval)));
+				editedTimeline2.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(credentials.ValidUntilUtc);
+				((ConcurrentDictionary<string, object>)editedTimeline2.Properties).TryRemove(ExchangeCalendarLoaderPluginConstants.CodeVerifierPropertyKey, out object propertyValue);
+				editedTimeline2.SerializedTokenCacheFormat = credentials.SerializedTokenCacheFormat;
+				((ConcurrentDictionary<string, object>)editedTimeline2.Properties).TryRemove(ExchangeCalendarLoaderPluginConstants.AuthorizationCodePropertyKey, out propertyValue);
+				editedTimeline2.Color = GetSelectedColor();
+				editedTimeline2.AccessToken = credentials.AccessToken;
+				if (credentials.SerializedTokenCache != null)
+				{
+					editedTimeline2.SerializedTokenCache = credentials.SerializedTokenCache.Select((byte a) => (int)a).ToArray();
+				}
+
+				editedTimeline2.SourceAddress = "";
+				Office365CalendarViewModelItem[] array = CalendarList.Where((Office365CalendarViewModelItem a) => a.IsChecked).ToArray();
+				if (!array.Any())
+				{
+					ViewHelper.ShowMessage(Application.Current.MainWindow, Translation.Current["Select at least one calendar to import."], Translation.Current["No calendars selected"],
+						MessageButtons.Ok);
+					NoCalendarsSelectedMessageVisible = true;
+					return false;
+				}
+
+				NoCalendarsSelectedMessageVisible = false;
+				editedTimeline2.SelectedCalendars = array.Select((Office365CalendarViewModelItem a) => a.Id).ToArray();
+				if (State.EditedTimeline == null)
+				{
+					State.AddTimeline(editedTimeline2);
+				}
+				else
+				{
+					State.UpdateTimeline(editedTimeline2);
+				}
+
+				return true;
+			}
+			catch (Exception error)
+			{
+				IsAuthSuccess = false;
+				Error = error;
+			}
+
+			return false;
+		}
+
+		public override WizardModel<TimelineEditorWizardState> GetNextPage()
+		{
+			return null;
+		}
+
+		public override bool IsLastPage => true;
+
+		protected override void OnCancel()
+		{
+			if (cancellationTokenSource != null)
+			{
+				cancellationTokenSource.Cancel();
+				cancellationTokenSource.Dispose();
+				OnCloseRequested(MessageButtons.Cancel);
+			}
+		}
+
+		bool ServiceErrorDialog()
+		{
+			return TestConnectionCommand.CanExecute = true;
+		}
+
+		public override Task<bool> CanMoveToNextPage()
+		{
+			return Task.Run(() => Application.Current.Dispatcher.Invoke((Func<bool>)(() =>
+			{
+				if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
+				{
+					UpdateInterval = "900";
+				}
+				if (SaveConfiguration())
+				{
+					return true;
+				}
+				ConnectionStatusVisible = NoCalendarsSelectedMessageVisible == false;
+				return false;
+			})));
+		}
+	}
+}

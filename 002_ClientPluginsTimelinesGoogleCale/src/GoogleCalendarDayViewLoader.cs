@@ -1,0 +1,63 @@
+namespace ClientPlugins.Timelines.GoogleCalendar
+{
+    using Oblatix.ManicTime.Client.Views.DayView;
+    using Oblatix.ManicTime.Common;
+    using Oblatix.ManicTime.Plugins;
+    using Oblatix.ManicTime.Plugins.Activities;
+    using Oblatix.ManicTime.Plugins.Folders;
+    using Oblatix.ManicTime.Plugins.Groups;
+    using Oblatix.ManicTime.Plugins.Timelines;
+    using Oblatix.ManicTime.Shared.Helpers;
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+
+    public class GoogleCalendarDayViewLoader : IDayViewLoader
+    {
+        private readonly ITimelineEntityFactory _timelineEntityFactory;
+
+        private readonly GoogleCalendarImporter _googleCalendarImporter;
+
+        public GoogleCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory,
+            GoogleCalendarImporter googleCalendarImporter)
+        {
+            _timelineEntityFactory = timelineEntityFactory;
+            _googleCalendarImporter = googleCalendarImporter;
+        }
+
+        public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime,
+            Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+        {
+            ThreadHelper.QueueUserWorkItem(() =>
+            {
+                try
+                {
+                    foreach (var timeline in timelinesWithTimestamps.Keys)
+                    {
+                        try
+                        {
+                            onLoadComplete(new[] { timeline }.ToDictionary(t => t, t =>
+                            {
+                                var googleCalendarTimeline = (GoogleCalendarTimeline)timeline;
+
+                                return new DayViewLoadResult(
+                                    _googleCalendarImporter.GetEvents(googleCalendarTimeline.TimelineKey,
+                                        () => _timelineEntityFactory.Create<Group>(timeline),
+                                        () => _timelineEntityFactory.Create<Activity>(timeline),
+                                        googleCalendarTimeline.CalendarsToShow, fromLocalTime, toLocalTime), new Folder[0], null);
+                            }), null);
+                        }
+                        catch (Exception ex)
+                        {
+                            onLoadComplete(new[] { timeline }.ToDictionary(t => t, t => (DayViewLoadResult)null), ex);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(t => t, t => (DayViewLoadResult)null), ex);
+                }
+            });
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using System.Globalization;
+using System.Windows.Controls;
+
+namespace ClientPlugins.Timelines.GoogleCalendar
+{
+    public class RequiredValidationRule : ValidationRule
+    {
+        public override ValidationResult Validate(object value, CultureInfo cultureInfo)
+        {
+            ValidationResult result = new ValidationResult(true, null);
+            if (value == null)
+                value = string.Empty;
+            if (value.ToString().Length <= 0)
+            {
+                result = new ValidationResult(false, "Field Required");
+            }
+
+            return result;
+        }
+    }
+}

@@ -1,0 +1,266 @@
+using Oblatix.ManicTime.Client.Main.Views;
+using Oblatix.ManicTime.Client.Views;
+using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Common.Core;
+using Oblatix.ManicTime.Common.Localization;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Shared.Helpers;
+using Google.Apis.Auth.OAuth2;
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
+{
+    public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWizardState>
+	{
+		private readonly string uniqueUserLogin = Guid.NewGuid().ToString();
+
+		private readonly ITimelineFactory timelineFactory;
+
+		public DelegateCommand AuthorizeCommand { get; private set; }
+
+		private readonly GoogleCalendarService googleCalendarService;
+		
+		private string title;
+		public string Title
+		{
+			get { return this.title; }
+			set
+			{
+				if (this.title == value)
+					return;
+
+				this.title = value;
+				OnPropertyChanged(nameof(Title));
+			}
+		}
+
+		private bool connectionStatusVisible;
+		public bool ConnectionStatusVisible
+		{
+			get { return this.connectionStatusVisible; }
+			set
+			{
+				if (this.connectionStatusVisible == value)
+					return;
+				
+				this.connectionStatusVisible = value;
+				OnPropertyChanged(nameof(ConnectionStatusVisible));
+				OnPropertyChanged(nameof(ConnectionSuccessful));
+			}
+		}
+
+		private Exception error;
+		public Exception Error
+		{
+			get { return this.error; }
+			set
+			{
+				if (this.error == value)
+					return;
+
+				this.error = value;
+				OnPropertyChanged(nameof(Error));
+				ViewHelper.ShowError(WindowHost, this.error);
+			}
+		}
+
+		private GoogleCalendarListItem[] calendarList;
+		public GoogleCalendarListItem[] CalendarList
+		{
+			get { return this.calendarList; }
+			set
+			{
+				if (this.calendarList == value)
+					return;
+
+				this.calendarList = value;
+				OnPropertyChanged(nameof(CalendarList));
+			}
+		}
+
+		private bool calendarListVisible;
+		public bool CalendarListVisible
+		{
+			get { return this.calendarListVisible; }
+			set
+			{
+				if (this.calendarListVisible == value)
+					return;
+
+				this.calendarListVisible = value;
+				OnPropertyChanged(nameof(CalendarListVisible));
+			}
+		}
+
+		private string connectionErrorHelpTopic;
+		public string ConnectionErrorHelpTopic
+		{
+			get { return this.connectionErrorHelpTopic; }
+			set
+			{
+				if (this.connectionErrorHelpTopic == value)
+					return;
+
+				this.connectionErrorHelpTopic = value;
+				OnPropertyChanged(nameof(ConnectionErrorHelpTopic));
+			}
+		}
+
+		public bool ConnectionSuccessful => (State.EditedTimeline != null || this.userCredential != null) && this.Error == null;
+
+		private UserCredential userCredential;
+		private System.Threading.CancellationTokenSource tokenSource;
+
+		public AddGoogleCalendarTimelineViewModel(ITimelineFactory timelineFactory, GoogleCalendarService googleCalendarService)
+		{
+			this.timelineFactory = timelineFactory;
+			this.googleCalendarService = googleCalendarService;
+			Name = Translation.Current["Timelines_Google:GoogleCalendar"];
+			Title = Translation.Current["Timelines_Google:GoogleCalendar"];
+			HelpTopic = WebTopics.HelpAddGoogleTimeline;
+			AuthorizeCommand = new DelegateCommand(Authorize);
+			ConnectionErrorHelpTopic = WebTopics.AuthenticationIssues;
+		}
+
+		public override async void OnViewLoaded(bool isReloaded)
+		{
+			base.OnViewLoaded(isReloaded);
+
+			if (State.EditedTimeline != null)
+			{
+				Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["Timelines_Google:GoogleCalendar"] : State.EditedTimeline.DisplayName;
+
+				await LoadCalendars();
+			}
+			
+			var editedTimelineIsNull = State.EditedTimeline == null;
+			AuthorizeCommand.CanExecute = editedTimelineIsNull;
+		}
+
+		private async void Authorize()
+		{
+			try
+			{
+				IsRefreshing = true;
+				ShowCancelButton = true;
+				tokenSource = new System.Threading.CancellationTokenSource();
+				await GetCredentialsAsync(tokenSource.Token);
+			}
+			catch (OperationCanceledException)
+			{
+			}
+			catch (Exception e)
+			{
+				userCredential = null;
+				Error = e;
+			}
+			finally
+			{
+				ShowCancelButton = false;
+				IsRefreshing = false;
+				tokenSource = null;
+			}
+
+			try
+			{
+				await LoadCalendars();
+			}
+			catch (Exception e)
+			{
+				Error = e;
+			}
+			
+			OnPropertyChanged(nameof(ConnectionSuccessful));
+			ConnectionStatusVisible = true;
+		}
+
+		protected override void OnCancel()
+		{
+			if (this.tokenSource != null)
+			{
+				this.tokenSource.Cancel();
+				this.tokenSource.Dispose();
+				OnCloseRequested(MessageButtons.Cancel);
+			}
+		}
+
+		private async Task LoadCalendars()
+		{
+			var editedTimeline = (GoogleCalendarTimeline)State.EditedTimeline;
+			if (editedTimeline == null)
+				CalendarList = await googleCalendarService.GetCalendarList(uniqueUserLogin);
+			else
+			{
+				CalendarList = await googleCalendarService.GetCalendarList(editedTimeline.TimelineKey);
+				if (editedTimeline.CalendarsToShow != null)
+				{
+					CalendarList.Each(cal =>
+					{
+						if (editedTimeline.CalendarsToShow.Contains(cal.Id))
+							cal.IsChecked = true;
+					});
+				}
+			}
+
+			CalendarListVisible = true;
+		}
+
+		private bool ApplicationStateChanged()
+		{
+			ConnectionStatusVisible = false;
+
+			GoogleCalendarTimeline result;
+
+			if (State.EditedTimeline != null)
+			{
+				result = (GoogleCalendarTimeline)State.EditedTimeline;
+			}
+			else if (this.userCredential == null)
+			{
+				return false;
+			}
+			else
+			{
+				result = (GoogleCalendarTimeline)timelineFactory.Create("Timelines_Google:GoogleCalendar", "Google Calendar");
+				result.SourceAddress = "";
+				result.SourceTypeName = "Timelines_Google:GoogleCalendar";
+				result.TimelineKey = uniqueUserLogin;
+			}
+
+			result.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["Timelines_Google:GoogleCalendar"];
+			result.UpdateInterval = TimeSpan.FromMinutes(1);
+
+			var checkedCalendars = CalendarList.Where(c => c.IsChecked).ToArray();
+			if (!checkedCalendars.Any())
+			{
+				Error = new ArgumentException("Timelines_Google:CalendarNoSelection");
+				ConnectionStatusVisible = true;
+				return false;
+			}
+
+			result.CalendarsToShow = checkedCalendars.Select(c => c.Id).ToArray();
+
+			if (State.EditedTimeline == null)
+				State.AddTimeline(result);
+			else
+				State.UpdateTimeline(result);
+			return true;
+		}
+		
+		public override WizardModel<TimelineEditorWizardState> GetNextPage()
+		=> null;
+
+		public override bool IsLastPage => true;
+
+		public override async Task<bool> CanMoveToNextPage() => await System.Threading.Tasks.Task.Factory.StartNew(() => System.Windows.Application.Current.Dispatcher.Invoke(() => ApplicationStateChanged()));
+
+		private async Task<bool> GetCredentialsAsync(System.Threading.CancellationToken cancellationToken)
+		{
+			var credentials = await googleCalendarService.GetCredentialsAsync(uniqueUserLogin, cancellationToken);
+			userCredential = credentials;
+			return userCredential != null;
+		}
+	}
+}

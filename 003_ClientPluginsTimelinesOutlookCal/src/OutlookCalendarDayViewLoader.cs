@@ -1,0 +1,69 @@
+using Oblatix.CyveTor.Client.Views.DayView;
+using Oblatix.CyveTor.Plugins;
+using Oblatix.CyveTor.Plugins.Activities;
+using Oblatix.CyveTor.Plugins.Folders;
+using Oblatix.CyveTor.Plugins.Groups;
+using Oblatix.CyveTor.Plugins.Timelines;
+using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.DayStartShifting;
+using Oblatix.CyveTor.Shared.Helpers;
+using Oblatix.CyveTor.Shared.Logging;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace ClientPlugins.Timelines.OutlookCalendar
+{
+    public class OutlookCalendarDayViewLoader : IDayViewLoader
+    {
+        private readonly ITimelineEntityFactory _timelineEntityFactory;
+        private readonly GlobalAppSettings _globalAppSettings;
+
+        public OutlookCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, GlobalAppSettings globalAppSettings)
+        {
+            _timelineEntityFactory = timelineEntityFactory;
+            _globalAppSettings = globalAppSettings;
+        }
+
+        public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+        {
+            ThreadHelper.QueueUserWorkItem(new Action(delegate()
+            {
+                try
+                {
+                    foreach (var timeline in timelinesWithTimestamps.Keys)
+                    {
+                        try
+                        {
+                            var outlookTimeline = (OutlookCalendarTimeline)timeline;
+
+                            onLoadComplete(new[] { timeline }.ToDictionary(
+                                a => a,
+                                a => new DayViewLoadResult(
+                                    OutlookCalendarImporter.GetEvents(
+                                        outlookTimeline.OutlookCalendars,
+                                        outlookTimeline.UseCategories,
+                                        () => _timelineEntityFactory.Create<Group>(outlookTimeline),
+                                        () => _timelineEntityFactory.Create<Activity>(outlookTimeline),
+                                        fromLocalTime,
+                                        toLocalTime,
+                                        (TimeSpan)_globalAppSettings.GetSnapshot(null, false).GetDayStartShift()),
+                                    new Folder[0],
+                                    null)), null);
+                        }
+                        catch (Exception ex)
+                        {
+                            ApplicationLog.WriteError(ex);
+                            onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ApplicationLog.WriteError(ex);
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
+                }
+            }));
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using Finkit.ManicTime.Plugins.Timelines;
+
+namespace ClientPlugins.Timelines.OutlookCalendar
+{
+	public class OutlookCalendar
+	{
+		public string Name { get; set; }
+		public int Color { get; set; }
+
+		public string OutlookCalendarId { get; set; }
+	}
+
+	public class OutlookCalendarTimeline : Timeline
+	{
+		public List<OutlookCalendar> OutlookCalendars
+		{
+			get => GetPropertyValueOrDefault<List<OutlookCalendar>>(nameof(OutlookCalendars)) ?? (OutlookCalendars = new List<OutlookCalendar>());
+			set => Properties[nameof(OutlookCalendars)] = value;
+		}
+		public bool UseCategories
+		{
+			get => GetPropertyValueOrDefault<bool?>(nameof(UseCategories)) ?? (UseCategories = false);
+			set => Properties[nameof(UseCategories)] = value;
+		}
+
+		public OutlookCalendarTimeline(
+			TimelineType timelineType,
+			string typeName,
+			string genericTypeName,
+			Func<Timeline, string> getDefaultDisplayName)
+			: base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
+		{
+		}
+	}
+}

@@ -1,0 +1,47 @@
+using System.ComponentModel;
+
+namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
+{
+	public class OutlookCalendarModelItem : INotifyPropertyChanged
+	{
+		private bool isChecked;
+		private OutlookCalendarFolder outlookCalendarFolder;
+
+		public bool IsChecked
+		{
+			get => isChecked;
+			set
+			{
+				if (isChecked == value)
+				{
+					return;
+				}
+
+				isChecked = value;
+				OnPropertyChanged(nameof(IsChecked));
+			}
+		}
+
+		public OutlookCalendarFolder OutlookCalendarFolder
+		{
+			get => outlookCalendarFolder;
+			set
+			{
+				if (outlookCalendarFolder == value)
+				{
+					return;
+				}
+
+				outlookCalendarFolder = value;
+				OnPropertyChanged(nameof(OutlookCalendarFolder));
+			}
+		}
+
+		protected void OnPropertyChanged(string propertyName)
+		{
+			this.PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
+		}
+
+		public event PropertyChangedEventHandler PropertyChanged = delegate { };
+	}
+}

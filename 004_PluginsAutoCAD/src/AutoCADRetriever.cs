@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
+using Finkit.ManicTime.Common.Win32.COM;
+
+namespace Plugins.AutoCAD;
+
+[DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.ByDocumentName)]
+public class AutoCADRetriever : DocumentRetreiverBase
+{
+	private const uint RpcCallRejected = 2147549450u;
+
+	private readonly Dictionary<string, DocumentInfo> _documentInfoDict = new();
+
+	protected override bool CheckForProcess(ApplicationInfo application) =>
+		string.Equals(application.ProcessName, "acad", StringComparison.OrdinalIgnoreCase);
+
+	private DocumentInfo? GetDocumentFromApplication()
+	{
+		dynamic autoCadApp = null;
+		try
+		{
+			autoCadApp = MarshalEx.GetActiveObject("AutoCAD.Application");
+			var activeDocument = ReflectionDynamicWrapperExtension.ToDynamicWrapper(autoCadApp).ActiveDocument;
+ 			var documentName = ReflectionDynamicWrapperExtension.ToDynamicWrapper(activeDocument).FullName;
+ 
+ 			if (string.IsNullOrEmpty(documentName)) return null;
+			var documentInfo = new DocumentInfo()
+			{
+				DocumentGroupName = Path.GetFileNameWithoutExtension(documentName),
+                DocumentName = documentName,
+				DocumentType = "CAD"
+			};
+
+			return documentInfo;
+		}
+		finally
+		{
+			if (autoCadApp != null)
+				Marshal.ReleaseComObject(autoCadApp);
+		}
+	}
+}

@@ -1,0 +1,57 @@
+using System.Runtime.InteropServices;
+using Finkit.ManicTime.Common.Win32.COM;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
+
+
+// l18n OK
+
+namespace Plugins.AutoDeskInventor;
+
+[DocumentRetreiver(
+   DocumentCacheOption = DocumentCacheOption.PerProcessCachingEnabled)]
+public class InventorRetriever : DocumentRetreiverBase
+{
+    private const uint RpcServerCallRetryLater = 0x8001010A;
+
+    private readonly Dictionary<string, DocumentInfo> _cachedDocuments = [];
+
+    protected override bool CheckForProcess(ApplicationInfo application) =>
+      string.Equals(
+         application.ProcessName,
+         "Inventor",
+         StringComparison.OrdinalIgnoreCase);
+
+    private DocumentInfo? GetInfo()
+    {
+        DocumentInfo? documentInfo = null;
+
+        dynamic? app = null;
+        try
+        {
+            app = MarshalEx.GetActiveObject("Inventor.Application");
+            var docObj = ReflectionDynamicWrapperExtension.Wrap(app).ActiveDocument;
+            var fileName = ReflectionDynamicWrapperExtension.Wrap(docObj).FullFileName;
+
+            if (string.IsNullOrEmpty(fileName))
+            {
+                return null;
+            }
+
+            documentInfo = new DocumentInfo
+            {
+                DocumentGroupName = Path.GetDirectoryName(fileName),
+                DocumentName = fileName,
+                DocumentType = "AutoDesk",
+            };
+            return documentInfo;
+        }
+        finally
+        {
+            if (app is not null)
+            {
+                Marshal.ReleaseComObject(app);
+            }
+        }
+    }
+}
