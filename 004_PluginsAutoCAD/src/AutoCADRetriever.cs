@@ -18,6 +18,25 @@ public class AutoCADRetriever : DocumentRetreiverBase
 	protected override bool CheckForProcess(ApplicationInfo application) =>
 		string.Equals(application.ProcessName, "acad", StringComparison.OrdinalIgnoreCase);
 
+	protected override DocumentInfo? GetDocumentInfo(ApplicationInfo application)
+	{
+		try
+		{
+			var documentInfo = GetDocumentFromApplication();
+			if (documentInfo != null)
+				_documentInfoDict[application.WindowTitle] = documentInfo;
+			return documentInfo;
+		}
+		catch (COMException e) when ((uint)e.HResult == RpcCallRejected)
+		{
+			return _documentInfoDict.GetValueOrDefault(application.WindowTitle);
+		}
+		catch (COMException)
+		{
+			return null;
+		}
+	}
+
 	private DocumentInfo? GetDocumentFromApplication()
 	{
 		dynamic autoCadApp = null;

@@ -22,6 +22,27 @@ public class InventorRetriever : DocumentRetreiverBase
          "Inventor",
          StringComparison.OrdinalIgnoreCase);
 
+    protected override DocumentInfo? GetDocumentInfo(ApplicationInfo application)
+    {
+        try
+        {
+            var documentInfo = GetInfo();
+            if (documentInfo is not null)
+            {
+                _cachedDocuments[application.WindowTitle] = documentInfo;
+            }
+            return documentInfo;
+        }
+        catch (COMException e) when ((uint)e.HResult == RpcServerCallRetryLater)
+        {
+            return _cachedDocuments.GetValueOrDefault(application.WindowTitle);
+        }
+        catch (COMException)
+        {
+            return null;
+        }
+    }
+
     private DocumentInfo? GetInfo()
     {
         DocumentInfo? documentInfo = null;

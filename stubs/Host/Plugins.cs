@@ -1,0 +1,80 @@
+// Stand-in of the host's SDK: plug-in loading (configurators, [Plugin] classes). Not the host itself.
+using System.IO;
+using System.Reflection;
+using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ManicTime
+{
+    public interface IServiceConfigurator
+    {
+        void ConfigureServices(IServiceCollection services);
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Plugins
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class PluginAttribute : Attribute
+    {
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
+{
+    public class PluginContext
+    {
+        public string AssemblyDir { get; set; } = "";
+        public string ContentDir { get; set; } = "";
+    }
+}
+
+namespace ManicTime.Client
+{
+    /// <summary>
+    /// Does the host's part in loading plug-ins: runs each part's IServiceConfigurator (given a
+    /// PluginContext where its constructor takes one), then creates each [Plugin] class, supplying
+    /// Func&lt;T&gt; parameters and the part's PluginContext.
+    /// </summary>
+    public class PluginHost
+    {
+        public IServiceProvider Services { get; }
+        public List<object> Plugins { get; } = new();
+
+        public PluginHost(IServiceCollection services, IEnumerable<Assembly> parts, string contentDir)
+        {
+            var contexts = parts.ToDictionary(part => part, part => new PluginContext
+            {
+                AssemblyDir = Path.GetDirectoryName(part.Location)!,
+                ContentDir = contentDir
+            });
+            foreach (var (part, context) in contexts)
+                foreach (var type in part.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+                {
+                    var takesContext = type.GetConstructors()[0].GetParameters().Length == 1;
+                    var configurator = (IServiceConfigurator)(takesContext ? Activator.CreateInstance(type, context) : Activator.CreateInstance(type))!;
+                    configurator.ConfigureServices(services);
+                }
+            Services = services.BuildServiceProvider();
+            foreach (var (part, context) in contexts)
+                foreach (var type in part.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+                {
+                    var arguments = type.GetConstructors()[0].GetParameters().Select(p => Resolve(p.ParameterType, context)).ToArray();
+                    Plugins.Add(Activator.CreateInstance(type, arguments)!);
+                }
+        }
+
+        private object Resolve(Type type, PluginContext context)
+        {
+            if (type == typeof(PluginContext))
+                return context;
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Func<>))
+                return GetType().GetMethod(nameof(Factory), BindingFlags.NonPublic | BindingFlags.Instance)!
+                    .MakeGenericMethod(type.GetGenericArguments()[0]).Invoke(this, null)!;
+            return Services.GetRequiredService(type);
+        }
+
+        private Func<T> Factory<T>() where T : notnull => () => Services.GetRequiredService<T>();
+    }
+}
