@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text;
+using Finkit.ManicTime.Shared.AppSettings;
 using ManicTime.Client;
 using ManicTime.Client.Tracker;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
@@ -15,7 +16,7 @@ public static class Example
     {
         var parts = Directory.GetFiles(AppContext.BaseDirectory, "*Plugins.*.dll")
             .Select(file => Assembly.Load(AssemblyName.GetAssemblyName(file)));
-        return new PluginHost(new ServiceCollection(), parts, contentDir);
+        return new PluginHost(new ServiceCollection().AddHostStandIn(contentDir), parts, contentDir);
     }
 
     public static string Run(PluginHost host, string command)
@@ -25,6 +26,7 @@ public static class Example
         {
             return words[0] switch
             {
+                "set" => Set(host, words[1], string.Join(' ', words.Skip(2))),
                 "window" => Window(host, words[1], int.Parse(words[2]), string.Join(' ', words.Skip(3))),
                 _ => "unknown command: " + words[0]
             };
@@ -33,6 +35,12 @@ public static class Example
         {
             return "error: " + e.Message;
         }
+    }
+
+    private static string Set(PluginHost host, string key, string value)
+    {
+        host.Services.GetRequiredService<GlobalAppSettings>().Set(key, value);
+        return $"{key} = {value}";
     }
 
     private static string Window(PluginHost host, string process, int processId, string title)

@@ -6,11 +6,16 @@ namespace Tests;
 [Collection("host")]
 public class DocumentRetrieverTests(HostFixture fixture)
 {
+    private static readonly Lazy<WebSocket> Socket = new(() =>
+    {
+        var socket = new WebSocket("ws://127.0.0.1:5349/document");
+        socket.Connect();
+        return socket;
+    });
+
     private static void Send(string json, Func<bool> received)
     {
-        using var socket = new WebSocket("ws://127.0.0.1:5349/document");
-        socket.Connect();
-        socket.Send(json);
+        Socket.Value.Send(json);
         for (var i = 0; i < 250 && !received(); i++)
             Thread.Sleep(20);
     }

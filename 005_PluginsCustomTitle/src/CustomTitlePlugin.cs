@@ -10,6 +10,10 @@ namespace Plugins.CustomTitle;
 [Plugin]
 public class CustomTitlePlugin : IDisposable
 {
+	public const string CustomTitleRulePath = "CustomTitleRules.txt";
+	public const string MyCustomTitleRulePath = "MyCustomTitleRules.txt";
+	public const string RulesCommentLinesStartWith = "#";
+
 	private readonly CustomTitleRetreiver customTitleRetreiver;
 	private readonly IDisposable settingsSubscription;
 	private readonly JumpListRecentFileRetriever jumpListRecentFileRetriever;

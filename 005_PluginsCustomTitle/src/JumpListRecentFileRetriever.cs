@@ -12,6 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Logging;
 using JumpList;
 using JumpList.Automatic;
 
@@ -40,6 +41,26 @@ public class JumpListRecentFileRetriever {
         IsEnabled = enabled;
         if (enabled) {
             EnsureEncodingIsRegistered();
+        }
+    }
+
+    /// <summary>
+    /// The newest jump-list file directly inside the folder, starting with the jump list that answered last for this
+    /// process. A failed look-up is logged and gives (null, false).
+    /// </summary>
+    public (string? path, bool success) GetRecentFilePathDocument(string folderPath, int processId) {
+        try {
+            var cachedDestination = GetCachedAutomaticDestination(processId);
+            var result = cachedDestination is not null
+                ? GetNewestAutomaticDestination(cachedDestination, folderPath)
+                : GetNewestAutomaticDestination(folderPath);
+            if (!result.IsNull()) {
+                _cachedDocumentList[processId] = result.appId!;
+            }
+            return (result.filePath, true);
+        } catch (Exception e) {
+            ApplicationLog.WriteError(e);
+            return (null, false);
         }
     }
 
@@ -79,8 +100,8 @@ public class JumpListRecentFileRetriever {
 
     /// <summary>
     /// Flattens all entries with their app ID and keeps those whose path contains filePath
-    /// case-insensitively. It orders them newest LastModified first and takes the first whose file
-    /// name passes IsDirectChildPath. When nothing matches, all three parts are null.
+    /// case-insensitively. It orders them newest LastModified first and takes the first whose path
+    /// passes IsDirectChildPath. When nothing matches, all three parts are null.
     /// </summary>
     private (string? appId, string? filePath, DateTimeOffset? lastVisited) GetDocumentPath(string filePath,
         params AutomaticDestinationWithTimestamp[] destinations) {
@@ -106,7 +127,7 @@ public class JumpListRecentFileRetriever {
             .Where(entry => entry is not null)
             .OrderByDescending(destination => destination.LastModified)
             .ToArray()
-            .FirstOrDefault(entry => IsDirectChildPath(entry.FileName, filePath));
+            .FirstOrDefault(entry => IsDirectChildPath(entry.Path, filePath));
         var appId = destination?.AppId;
         var path = destination?.Path;
         DateTimeOffset? lastViewed = destination is not null ? destination.LastModified : null;
@@ -218,4 +239,10 @@ public class JumpListRecentFileRetriever {
             _encodingRegistered = true;
         }
     }
+}
+
+internal static class AutomaticDestinationSearchResult {
+    /// <summary>True when the search found nothing: all three parts are null.</summary>
+    internal static bool IsNull(this (string? appId, string? filePath, DateTimeOffset? lastVisited) result) =>
+        result.appId is null && result.filePath is null && result.lastVisited is null;
 }

@@ -1,6 +1,7 @@
 // Stand-in of the host's SDK: plug-in loading (configurators, [Plugin] classes). Not the host itself.
 using System.IO;
 using System.Reflection;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Microsoft.Extensions.DependencyInjection;
@@ -32,6 +33,13 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 
 namespace ManicTime.Client
 {
+    public static class HostServices
+    {
+        /// <summary>The stand-in's services that the host puts into the service collection; dataDir is the host's data folder.</summary>
+        public static IServiceCollection AddHostStandIn(this IServiceCollection services, string dataDir) =>
+            services.AddSingleton(new GlobalAppSettings(dataDir));
+    }
+
     /// <summary>
     /// Does the host's part in loading plug-ins: runs each part's IServiceConfigurator (given a
     /// PluginContext where its constructor takes one), then creates each [Plugin] class, supplying

@@ -1,4 +1,5 @@
 // Stand-in of the host's SDK: shared helpers, cache and log.
+using System.IO;
 namespace Finkit.ManicTime.Shared
 {
     /// <summary>Least recently used cache; entries also expire a given time after they were set.</summary>
@@ -68,6 +69,26 @@ namespace Finkit.ManicTime.Shared.Logging
 
 namespace Finkit.ManicTime.Shared.Helpers
 {
+    public static class IOHelper
+    {
+        /// <summary>Runs an IO action, trying again a few times while the file is in use.</summary>
+        public static void PerformIOActionWithRetry(Action action)
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    action();
+                    return;
+                }
+                catch (IOException) when (attempt < 5)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+    }
+
     public static class UriParserHelper
     {
         public static Uri? TryParse(string? text) => Uri.TryCreate(text, UriKind.Absolute, out var uri) ? uri : null;

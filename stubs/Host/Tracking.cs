@@ -43,6 +43,22 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
         public int CallOrder { get; set; }
     }
 
+    /// <summary>A document remembered for a window: up to date for a short while, matching the same window.</summary>
+    public class DocumentCache(ApplicationInfo application, DocumentInfo document, DocumentCacheOption option)
+    {
+        private static readonly TimeSpan UpToDatePeriod = TimeSpan.FromSeconds(2);
+        private readonly DateTime createdUtc = DateTime.UtcNow;
+
+        public DocumentInfo Document { get; } = document;
+
+        public bool IsUpToDate() => option != DocumentCacheOption.RefreshAlways && DateTime.UtcNow - createdUtc < UpToDatePeriod;
+
+        public bool IsMatch(ApplicationInfo other) =>
+            string.Equals(other.ProcessName, application.ProcessName, StringComparison.OrdinalIgnoreCase)
+            && other.ProcessId == application.ProcessId
+            && (option != DocumentCacheOption.MatchAll || other.WindowTitle == application.WindowTitle);
+    }
+
     public interface IApplicationStatusProvider
     {
         ApplicationStatus? GetApplicationStatus(ActiveProcess process, nint windowHandle);
