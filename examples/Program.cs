@@ -1,5 +1,5 @@
 // Example host: does the host's part (services, configurators, [Plugin] classes) and takes commands on standard input.
-// Usage: ExampleHost <content dir>
+// Usage: ExampleHost <content dir> [timelines.json]
 using ManicTime.Client;
 
 namespace ExampleHost;
@@ -8,7 +8,8 @@ public static class Program
 {
     public static void Main(string[] args)
     {
-        var host = Example.Start(args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "example-host"));
+        var host = Example.Start(args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "example-host"),
+            args.Length > 1 ? args[1] : null);
         string? line;
         while ((line = Console.ReadLine()) != null)
         {

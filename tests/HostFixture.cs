@@ -1,21 +1,31 @@
 using ExampleHost;
 using ManicTime.Client;
 using Microsoft.Extensions.DependencyInjection;
+using StandInServers;
 
 namespace Tests;
 
-/// <summary>One example host for the whole run: the socket part binds its port once.</summary>
+/// <summary>
+/// One example host for the whole run (the socket part binds its port once), with the README's timelines, and the
+/// stand-in servers answering from the README's calendar data; the settings point the parts at them.
+/// </summary>
 public class HostFixture
 {
     public string ContentDir { get; } = NewFolder();
     public PluginHost Host { get; }
+    public StandInServer Server { get; }
 
     public HostFixture()
     {
-        Host = Example.Start(ContentDir);
+        Server = StandInServer.StartAsync(Example("calendars.json"), Path.Combine(ContentDir, "cert.pem"), "http://127.0.0.1:0", "https://127.0.0.1:0").Result;
+        foreach (var (name, value) in Server.Settings)
+            Environment.SetEnvironmentVariable(name, value);
+        Host = ExampleHost.Example.Start(ContentDir, Example("timelines.json"));
     }
 
-    public string Run(string command) => Example.Run(Host, command);
+    public static string Example(string file) => Path.Combine(AppContext.BaseDirectory, "examples", file);
+
+    public string Run(string command) => ExampleHost.Example.Run(Host, command);
 
     /// <summary>A new folder one level below a temporary one (the rules file watcher watches the parent folder).</summary>
     public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory().FullName, "content")).FullName;

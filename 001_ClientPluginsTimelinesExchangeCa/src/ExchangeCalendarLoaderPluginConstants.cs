@@ -4,4 +4,6 @@ public class ExchangeCalendarLoaderPluginConstants
 {
     public const string SourceTypeName = "ManicTime/ExchangeCalendar";
     public const string TimelineTypeName = "ManicTime/ExchangeCalendar";
+    public const string CodeVerifierPropertyKey = "CodeVerifier";
+    public const string AuthorizationCodePropertyKey = "AuthorizationCode";
 }

@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Logging;
 using ManicTime;
 using ManicTime.Office365Calendar;
 using Microsoft.Extensions.DependencyInjection;

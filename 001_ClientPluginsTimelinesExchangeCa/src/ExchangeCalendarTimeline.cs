@@ -1,6 +1,6 @@
 using System;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Timelines;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Logging;
 using Microsoft.Identity.Client;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar

@@ -1,7 +1,7 @@
-using Oblatix.ManicTime.Client.Main.Logic;
-using Oblatix.ManicTime.Client.Timelines.Messaging;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Logic;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 
@@ -87,7 +87,7 @@ public class Office365CalendarService
             if (_globCredentials.SerializedTokenCache == null)
                 await _authentication.AuthenticateAsync(cancellationToken);
             else
-                await _authentication.RefreshTokenSilentlyAsync(forceRefresh: true, cancellationToken);
+                await _authentication.RefreshTokenSilentlyAsync(shouldAuthenticate: false, cancellationToken);
 
             if (timeline != null)
                 SaveToTimeline(timeline);

@@ -1,6 +1,12 @@
 // Stand-in of the host's SDK: plug-in loading (configurators, [Plugin] classes). Not the host itself.
 using System.IO;
 using System.Reflection;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -26,6 +32,7 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 {
     public class PluginContext
     {
+        public PluginSpec Spec { get; set; } = new();
         public string AssemblyDir { get; set; } = "";
         public string ContentDir { get; set; } = "";
     }
@@ -36,8 +43,19 @@ namespace ManicTime.Client
     public static class HostServices
     {
         /// <summary>The stand-in's services that the host puts into the service collection; dataDir is the host's data folder.</summary>
-        public static IServiceCollection AddHostStandIn(this IServiceCollection services, string dataDir) =>
-            services.AddSingleton(new GlobalAppSettings(dataDir));
+        public static IServiceCollection AddHostStandIn(this IServiceCollection services, string dataDir)
+        {
+            var registry = new TypeRegistry();
+            return services.AddSingleton(new GlobalAppSettings(dataDir))
+                .AddSingleton(registry)
+                .AddSingleton<ITimelineTypeRegistry>(registry)
+                .AddSingleton<ISourceTypeRegistry>(registry)
+                .AddSingleton<ITimelineFactory>(registry)
+                .AddSingleton<ITimelineEntityFactory>(registry)
+                .AddSingleton<ITranslator, Translator>()
+                .AddSingleton<TimelinesMessageClient>()
+                .AddSingleton<IPE>();
+        }
     }
 
     /// <summary>
@@ -54,6 +72,7 @@ namespace ManicTime.Client
         {
             var contexts = parts.ToDictionary(part => part, part => new PluginContext
             {
+                Spec = new PluginSpec { Name = part.GetName().Name! },
                 AssemblyDir = Path.GetDirectoryName(part.Location)!,
                 ContentDir = contentDir
             });

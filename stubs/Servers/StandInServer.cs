@@ -1,0 +1,116 @@
+// Stand-in calendar servers on this machine, answering from a JSON data file that the run or test gives.
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+
+namespace StandInServers;
+
+public class StandInServer
+{
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+    private readonly string dataFile;
+
+    public WebApplication App { get; }
+    public string HttpAddress { get; private set; } = "";
+    public string HttpsAddress { get; private set; } = "";
+
+    /// <summary>The settings that point the parts at this server.</summary>
+    public Dictionary<string, string> Settings { get; } = new();
+
+    private StandInServer(string dataFile, WebApplication app)
+    {
+        this.dataFile = dataFile;
+        App = app;
+    }
+
+    /// <summary>Starts the servers; the self-signed certificate for localhost is written to certificateFile (PEM).</summary>
+    public static async Task<StandInServer> StartAsync(string dataFile, string certificateFile, string httpUrl, string httpsUrl)
+    {
+        var certificate = CreateCertificate();
+        await File.WriteAllTextAsync(certificateFile, certificate.ExportCertificatePem());
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.UseKestrelHttpsConfiguration();
+        builder.WebHost.UseUrls(httpUrl, httpsUrl);
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.ConfigureHttpsDefaults(https => https.ServerCertificate = certificate));
+        var server = new StandInServer(Path.GetFullPath(dataFile), builder.Build());
+        server.MapGraph();
+        await server.App.StartAsync();
+        server.HttpAddress = server.App.Urls.First(u => u.StartsWith("http:"));
+        server.HttpsAddress = server.App.Urls.First(u => u.StartsWith("https:"));
+        server.Settings["GRAPH_BASE_URL"] = server.HttpAddress + "/v1.0/";
+        server.Settings["SSL_CERT_FILE"] = Path.GetFullPath(certificateFile);
+        return server;
+    }
+
+    private Data ReadData() => JsonSerializer.Deserialize<Data>(File.ReadAllText(dataFile), JsonOptions)!;
+
+    private static bool HasBearer(HttpContext context, Data data) =>
+        context.Request.Headers.Authorization.ToString() == "Bearer " + data.Token && data.Token.Length > 0;
+
+    private static IResult Refused(string message) =>
+        Results.Json(new { error = new { code = "InvalidAuthenticationToken", message } }, statusCode: 401);
+
+    /// <summary>Microsoft Graph: the calendars, a calendar's view between two times (paged), the mailbox time zone.</summary>
+    private void MapGraph()
+    {
+        var graph = App.MapGroup("/v1.0/me");
+        graph.MapGet("/calendars", (HttpContext context) =>
+        {
+            var data = ReadData();
+            return !HasBearer(context, data) ? Refused("Access token is empty or invalid.") : Results.Json(new
+            {
+                value = data.Calendars.Select(c => new { id = c.Id, name = c.Name, isDefaultCalendar = c.IsDefault, hexColor = c.Color ?? "" })
+            });
+        });
+        graph.MapGet("/calendars/{id}/calendarView", (HttpContext context, string id, DateTimeOffset startDateTime, DateTimeOffset endDateTime) =>
+        {
+            var data = ReadData();
+            if (!HasBearer(context, data))
+                return Refused("Access token is empty or invalid.");
+            var calendar = data.Calendars.FirstOrDefault(c => c.Id == id);
+            if (calendar == null)
+                return Results.Json(new { error = new { code = "ErrorItemNotFound", message = "The calendar was not found." } }, statusCode: 404);
+            var timeZone = TimeZoneInfo.FindSystemTimeZoneById(data.TimeZone);
+            var events = calendar.Events.Where(e => e.Meets(timeZone, startDateTime, endDateTime)).OrderBy(e => e.Span(timeZone).Start).ToList();
+            var first = int.TryParse(context.Request.Query["$skip"], out var s) ? s : 0;
+            var page = events.Skip(first).Take(data.PageSize).Select(e => new
+            {
+                id = e.Id,
+                subject = e.Subject,
+                isAllDay = e.IsAllDay,
+                start = GraphTime(e, e.IsAllDay ? e.Start : e.Start.ToUniversalTime()),
+                end = GraphTime(e, e.IsAllDay ? e.End : e.End.ToUniversalTime()),
+                location = new { displayName = e.Location ?? "" },
+                categories = e.Categories
+            });
+            var next = first + data.PageSize < events.Count
+                ? $"{context.Request.Scheme}://{context.Request.Host}{context.Request.Path}?startDateTime={WebUtility.UrlEncode(startDateTime.ToString("o"))}&endDateTime={WebUtility.UrlEncode(endDateTime.ToString("o"))}&$skip={first + data.PageSize}"
+                : null;
+            return Results.Json(new Dictionary<string, object?> { ["value"] = page, ["@odata.nextLink"] = next });
+        });
+        graph.MapGet("/mailboxSettings/timeZone", (HttpContext context) =>
+        {
+            var data = ReadData();
+            return !HasBearer(context, data) ? Refused("Access token is empty or invalid.") : Results.Json(new { value = data.TimeZone });
+        });
+    }
+
+    /// <summary>Graph's dateTimeTimeZone in UTC; an all-day event's dates stay midnights.</summary>
+    private static object GraphTime(Event e, DateTimeOffset time) =>
+        new { dateTime = (e.IsAllDay ? time.Date : time.UtcDateTime).ToString("yyyy-MM-ddTHH:mm:ss.fffffff"), timeZone = "UTC" };
+
+    private static X509Certificate2 CreateCertificate()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName("localhost");
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
+        return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+    }
+}
