@@ -36,15 +36,17 @@ public class ExchangeCalendarTests(HostFixture fixture)
         Work | 2026-12-18 09:00 | 2026-12-18 09:15 | Standup (Room 1) [Team]
         Work | 2026-12-18 14:00 | 2026-12-18 15:30 | Review
         Home | 2026-12-18 17:00 | 2026-12-18 18:00 | Dentist
+        Work | 2026-12-18 23:00 | 2026-12-18 23:59 | Night release
         """, fixture.Run("day Office 2026-12-18"));
 
     [Fact]
     public void FetchGoesDayByDayAndKeepsAllDayItemsInactiveOnTheirOwnDay()
     {
         var output = fixture.Run("fetch Office 2026-12-18 2026-12-20").Split('\n');
-        Assert.Equal(6, output.Length);
-        Assert.Equal("Work | 2026-12-19 10:00 | 2026-12-19 11:00 | Planning", output[4]);
-        Assert.Equal("Home | 2026-12-20 19:00 | 2026-12-20 21:00 | Dinner", output[5]);
+        Assert.Equal(8, output.Length);
+        Assert.Equal("Work | 2026-12-19 00:00 | 2026-12-19 03:00 | Night release", output[5]);
+        Assert.Equal("Work | 2026-12-19 10:00 | 2026-12-19 11:00 | Planning", output[6]);
+        Assert.Equal("Home | 2026-12-20 19:00 | 2026-12-20 21:00 | Dinner", output[7]);
 
         var fetcher = fixture.Host.Services.GetRequiredService<TypeRegistry>().ActivityFetchers[Type];
         var day = DateOnly.Parse("2026-12-18").DayNumber;
@@ -55,6 +57,7 @@ public class ExchangeCalendarTests(HostFixture fixture)
 
     [Fact]
     public void NoSelectedCalendarsTakesTheDefaultCalendar() => Assert.Equal("""
+        Calendar items | 2026-12-19 00:00 | 2026-12-19 03:00 | Night release
         Calendar items | 2026-12-19 10:00 | 2026-12-19 11:00 | Planning
         """, fixture.Run("day Default calendar 2026-12-19"));
 
@@ -70,6 +73,24 @@ public class ExchangeCalendarTests(HostFixture fixture)
         Assert.Equal(["work:Work:True:FF3366FF", "home:Home:False:FF33AA33"],
             calendars.Select(c => $"{c.Id}:{c.Name}:{c.IsChecked}:{c.CalendarColor.ToArgb():X8}"));
     }
+
+    [Theory]
+    [InlineData("2026-12-18", """
+        Calendar items | 2026-12-18 00:00 | 2026-12-18 23:59 | Company day
+        Calendar items | 2026-12-18 08:00 | 2026-12-18 08:15 | Standup (Room 1) [Team]
+        Calendar items | 2026-12-18 13:00 | 2026-12-18 14:30 | Review
+        Calendar items | 2026-12-18 22:00 | 2026-12-18 23:59 | Night release
+        """)]
+    [InlineData("2026-12-19", """
+        Calendar items | 2026-12-19 00:00 | 2026-12-19 02:00 | Night release
+        Calendar items | 2026-12-19 09:00 | 2026-12-19 10:00 | Planning
+        """)]
+    public void LegacyTimelineLoadsThroughExchangeWebServicesInLocalTime(string day, string expected) =>
+        Assert.Equal(expected, fixture.Run($"day Legacy {day}"));
+
+    [Fact]
+    public void LegacyWrongPasswordReachesOnLoadComplete() =>
+        Assert.StartsWith("error: The HTTP request is unauthorized", fixture.Run("day Legacy wrong password 2026-12-18"));
 
     [Theory]
     [InlineData("2026-12-18T08:00:00", "2026-12-18T09:00:00", "09:00-10:00")]

@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using ExampleHost;
 using ManicTime.Client;
 using Microsoft.Extensions.DependencyInjection;
@@ -17,11 +18,19 @@ public class HostFixture
 
     public HostFixture()
     {
-        Server = StandInServer.StartAsync(Example("calendars.json"), Path.Combine(ContentDir, "cert.pem"), "http://127.0.0.1:0", "https://127.0.0.1:0").Result;
+        Environment.SetEnvironmentVariable("TZ", "UTC");
+        TimeZoneInfo.ClearCachedData();
+        var certificate = Path.Combine(ContentDir, "cert.pem");
+        setenv("SSL_CERT_FILE", certificate, 1);
+        Server = StandInServer.StartAsync(Example("calendars.json"), certificate, "http://127.0.0.1:0", "https://127.0.0.1:0").Result;
         foreach (var (name, value) in Server.Settings)
             Environment.SetEnvironmentVariable(name, value);
         Host = ExampleHost.Example.Start(ContentDir, Example("timelines.json"));
     }
+
+    /// <summary>The native environment, where TLS looks for SSL_CERT_FILE.</summary>
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
 
     public static string Example(string file) => Path.Combine(AppContext.BaseDirectory, "examples", file);
 

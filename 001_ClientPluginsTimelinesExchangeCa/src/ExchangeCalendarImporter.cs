@@ -137,6 +137,8 @@ public static class ExchangeCalendarImporter
             if (item.IsAllDayEvent)
                 if (from.GetShiftedTime(dayStartShift) != item.Start.ToLocalTime())
                     continue;
+            if (!item.IsAllDayEvent && (item.End.ToLocalTime() <= from || item.Start.ToLocalTime() >= to))
+                continue;
             var activity = getNewActivity();
             activity.SourceId = item.ItemId.Id;
             activity.DisplayName = item.Subject + (string.IsNullOrEmpty(item.Location)

@@ -8,6 +8,9 @@ public class Data
     /// <summary>The mailbox time zone (a Windows ID) that Graph reports.</summary>
     public string TimeZone { get; set; } = "UTC";
     public int PageSize { get; set; } = 10;
+    /// <summary>The Exchange Web Services account (Basic authentication); its default calendar is the one served.</summary>
+    public string UserName { get; set; } = "";
+    public string Password { get; set; } = "";
     public List<Calendar> Calendars { get; set; } = new();
 }
 

@@ -3,6 +3,8 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using System.Globalization;
+using System.Xml.Linq;
 
 namespace StandInServers;
 
@@ -36,10 +38,12 @@ public class StandInServer
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.ConfigureHttpsDefaults(https => https.ServerCertificate = certificate));
         var server = new StandInServer(Path.GetFullPath(dataFile), builder.Build());
         server.MapGraph();
+        server.MapExchangeWebServices();
         await server.App.StartAsync();
         server.HttpAddress = server.App.Urls.First(u => u.StartsWith("http:"));
         server.HttpsAddress = server.App.Urls.First(u => u.StartsWith("https:"));
         server.Settings["GRAPH_BASE_URL"] = server.HttpAddress + "/v1.0/";
+        server.Settings["EWS_URL"] = server.HttpsAddress + "/EWS/Exchange.asmx";
         server.Settings["SSL_CERT_FILE"] = Path.GetFullPath(certificateFile);
         return server;
     }
@@ -94,6 +98,49 @@ public class StandInServer
         {
             var data = ReadData();
             return !HasBearer(context, data) ? Refused("Access token is empty or invalid.") : Results.Json(new { value = data.TimeZone });
+        });
+    }
+
+    /// <summary>
+    /// Exchange Web Services over HTTPS with Basic authentication: FindItem on the calendar folder gives the default
+    /// calendar's items that meet the calendar view (at most MaxEntriesReturned). Times without an offset are this
+    /// machine's local times, as are the midnights of all-day items.
+    /// </summary>
+    private void MapExchangeWebServices()
+    {
+        XNamespace soap = "http://schemas.xmlsoap.org/soap/envelope/", m = "http://schemas.microsoft.com/exchange/services/2006/messages",
+            t = "http://schemas.microsoft.com/exchange/services/2006/types";
+        App.MapPost("/EWS/Exchange.asmx", async (HttpContext context) =>
+        {
+            var data = ReadData();
+            var credentials = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(data.UserName + ":" + data.Password));
+            if (context.Request.Headers.Authorization.ToString() != "Basic " + credentials || data.UserName.Length == 0)
+            {
+                context.Response.Headers.WWWAuthenticate = "Basic realm=\"EWS\"";
+                return Results.StatusCode(401);
+            }
+            var view = (await XDocument.LoadAsync(context.Request.Body, LoadOptions.None, context.RequestAborted)).Descendants(m + "CalendarView").Single();
+            DateTimeOffset Local(string attribute) => DateTime.Parse(view.Attribute(attribute)!.Value, null, DateTimeStyles.AssumeLocal);
+            var (from, to) = (Local("StartDate"), Local("EndDate"));
+            var max = (int?)view.Attribute("MaxEntriesReturned") ?? int.MaxValue;
+            var items = data.Calendars.Where(c => c.IsDefault).SelectMany(c => c.Events)
+                .Where(e => e.Meets(TimeZoneInfo.Local, from, to)).Take(max)
+                .Select(e => new XElement(t + "CalendarItem",
+                    new XElement(t + "ItemId", new XAttribute("Id", e.Id), new XAttribute("ChangeKey", "1")),
+                    new XElement(t + "Subject", e.Subject),
+                    e.Categories.Count == 0 ? null : new XElement(t + "Categories", e.Categories.Select(c => new XElement(t + "String", c))),
+                    new XElement(t + "Start", e.Span(TimeZoneInfo.Local).Start.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ")),
+                    new XElement(t + "End", e.Span(TimeZoneInfo.Local).End.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ")),
+                    new XElement(t + "IsAllDayEvent", e.IsAllDay ? "true" : "false"),
+                    e.Location == null ? null : new XElement(t + "Location", e.Location))).ToList();
+            var response = new XElement(soap + "Envelope", new XAttribute(XNamespace.Xmlns + "s", soap),
+                new XElement(soap + "Body", new XElement(m + "FindItemResponse",
+                    new XAttribute(XNamespace.Xmlns + "m", m), new XAttribute(XNamespace.Xmlns + "t", t),
+                    new XElement(m + "ResponseMessages", new XElement(m + "FindItemResponseMessage", new XAttribute("ResponseClass", "Success"),
+                        new XElement(m + "ResponseCode", "NoError"),
+                        new XElement(m + "RootFolder", new XAttribute("TotalItemsInView", items.Count), new XAttribute("IncludesLastItemInRange", "true"),
+                            new XElement(t + "Items", items)))))));
+            return Results.Text(response.ToString(SaveOptions.DisableFormatting), "text/xml; charset=utf-8");
         });
     }
 

@@ -10,7 +10,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
     {
         public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
-            Uri uri = new(@"https://mail.corp.example/EWS/Exchange.asmx");
+            Uri uri = new(Environment.GetEnvironmentVariable("EWS_URL") ?? @"https://mail.corp.example/EWS/Exchange.asmx");
             var exchangeBindings = new BasicHttpBinding()
             {
                 Security =
