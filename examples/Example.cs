@@ -28,7 +28,7 @@ public static class Example
     }
 
     /// <summary>
-    /// Timelines as the host keeps them once the wizard saved them: [{"type", "name", "properties": {…}}]. Each is made by
+    /// Timelines as the host keeps them once the wizard saved them: [{"type", "name", "key", "properties": {…}}]. Each is made by
     /// its type's registered factory and kept in the host's timeline store; its source type is its type.
     /// </summary>
     public static void LoadTimelines(PluginHost host, string timelinesFile)
@@ -40,6 +40,8 @@ public static class Example
             var type = saved.GetProperty("type").GetString()!;
             var timeline = registry.Create(type, saved.GetProperty("name").GetString()!);
             timeline.SourceTypeName = type;
+            if (saved.TryGetProperty("key", out var key))
+                timeline.TimelineKey = key.GetString()!;
             foreach (var property in saved.GetProperty("properties").EnumerateObject())
                 timeline.Properties[property.Name] = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString()! : property.Value.Clone();
             store.Saved[timeline.TimelineKey] = timeline;

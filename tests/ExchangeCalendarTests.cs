@@ -43,10 +43,11 @@ public class ExchangeCalendarTests(HostFixture fixture)
     public void FetchGoesDayByDayAndKeepsAllDayItemsInactiveOnTheirOwnDay()
     {
         var output = fixture.Run("fetch Office 2026-12-18 2026-12-20").Split('\n');
-        Assert.Equal(8, output.Length);
+        Assert.Equal(9, output.Length);
         Assert.Equal("Work | 2026-12-19 00:00 | 2026-12-19 03:00 | Night release", output[5]);
-        Assert.Equal("Work | 2026-12-19 10:00 | 2026-12-19 11:00 | Planning", output[6]);
-        Assert.Equal("Home | 2026-12-20 19:00 | 2026-12-20 21:00 | Dinner", output[7]);
+        Assert.Equal("Home | 2026-12-19 00:30 | 2026-12-19 01:00 | Late call", output[6]);
+        Assert.Equal("Work | 2026-12-19 10:00 | 2026-12-19 11:00 | Planning", output[7]);
+        Assert.Equal("Home | 2026-12-20 19:00 | 2026-12-20 21:00 | Dinner", output[8]);
 
         var fetcher = fixture.Host.Services.GetRequiredService<TypeRegistry>().ActivityFetchers[Type];
         var day = DateOnly.Parse("2026-12-18").DayNumber;

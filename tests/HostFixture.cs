@@ -25,6 +25,8 @@ public class HostFixture
         Server = StandInServer.StartAsync(Example("calendars.json"), certificate, "http://127.0.0.1:0", "https://127.0.0.1:0").Result;
         foreach (var (name, value) in Server.Settings)
             Environment.SetEnvironmentVariable(name, value);
+        var tokens = Directory.CreateDirectory(Path.Combine(ContentDir, "Google")).FullName;
+        File.Copy(Example("google-token.json"), Path.Combine(tokens, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-google-example"));
         Host = ExampleHost.Example.Start(ContentDir, Example("timelines.json"));
     }
 

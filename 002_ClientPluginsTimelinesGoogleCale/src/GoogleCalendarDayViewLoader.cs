@@ -1,13 +1,13 @@
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
-    using Oblatix.ManicTime.Client.Views.DayView;
-    using Oblatix.ManicTime.Common;
-    using Oblatix.ManicTime.Plugins;
-    using Oblatix.ManicTime.Plugins.Activities;
-    using Oblatix.ManicTime.Plugins.Folders;
-    using Oblatix.ManicTime.Plugins.Groups;
-    using Oblatix.ManicTime.Plugins.Timelines;
-    using Oblatix.ManicTime.Shared.Helpers;
+    using Finkit.ManicTime.Client.Views.DayView;
+    using Finkit.ManicTime.Common;
+    using Finkit.ManicTime.Plugins;
+    using Finkit.ManicTime.Plugins.Activities;
+    using Finkit.ManicTime.Plugins.Folders;
+    using Finkit.ManicTime.Plugins.Groups;
+    using Finkit.ManicTime.Plugins.Timelines;
+    using Finkit.ManicTime.Shared.Helpers;
     using System;
     using System.Collections.Generic;
     using System.Linq;

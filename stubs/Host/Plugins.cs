@@ -77,7 +77,7 @@ namespace ManicTime.Client
                 ContentDir = contentDir
             });
             foreach (var (part, context) in contexts)
-                foreach (var type in part.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+                foreach (var type in LoadableTypes(part).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
                 {
                     var takesContext = type.GetConstructors()[0].GetParameters().Length == 1;
                     var configurator = (IServiceConfigurator)(takesContext ? Activator.CreateInstance(type, context) : Activator.CreateInstance(type))!;
@@ -85,11 +85,24 @@ namespace ManicTime.Client
                 }
             Services = services.BuildServiceProvider();
             foreach (var (part, context) in contexts)
-                foreach (var type in part.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+                foreach (var type in LoadableTypes(part).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
                 {
                     var arguments = type.GetConstructors()[0].GetParameters().Select(p => Resolve(p.ParameterType, context)).ToArray();
                     Plugins.Add(Activator.CreateInstance(type, arguments)!);
                 }
+        }
+
+        /// <summary>The part's types; types built on WPF don't load here, which doesn't run WPF.</summary>
+        private static IEnumerable<Type> LoadableTypes(Assembly part)
+        {
+            try
+            {
+                return part.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.OfType<Type>();
+            }
         }
 
         private object Resolve(Type type, PluginContext context)

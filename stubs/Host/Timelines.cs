@@ -191,7 +191,7 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
         {
             if (typeof(T) == typeof(Group))
                 return (T)(object)new Group { GroupId = Interlocked.Increment(ref lastGroupId) };
-            if (typeof(T) == typeof(Activity) && ActivityFactories.TryGetValue(timeline.TypeName, out var factory))
+            if (typeof(T) == typeof(Activity) && ActivityFactories.TryGetValue(timeline.TimelineType.TypeName, out var factory))
                 return (T)(object)factory();
             return Activator.CreateInstance<T>();
         }

@@ -39,10 +39,12 @@ public class StandInServer
         var server = new StandInServer(Path.GetFullPath(dataFile), builder.Build());
         server.MapGraph();
         server.MapExchangeWebServices();
+        server.MapGoogleCalendar();
         await server.App.StartAsync();
         server.HttpAddress = server.App.Urls.First(u => u.StartsWith("http:"));
         server.HttpsAddress = server.App.Urls.First(u => u.StartsWith("https:"));
         server.Settings["GRAPH_BASE_URL"] = server.HttpAddress + "/v1.0/";
+        server.Settings["GOOGLE_CALENDAR_BASE_URL"] = server.HttpAddress + "/calendar/v3/";
         server.Settings["EWS_URL"] = server.HttpsAddress + "/EWS/Exchange.asmx";
         server.Settings["SSL_CERT_FILE"] = Path.GetFullPath(certificateFile);
         return server;
@@ -98,6 +100,48 @@ public class StandInServer
         {
             var data = ReadData();
             return !HasBearer(context, data) ? Refused("Access token is empty or invalid.") : Results.Json(new { value = data.TimeZone });
+        });
+    }
+
+    /// <summary>Google Calendar: the calendar list, and a calendar's events (single occurrences) between timeMin and timeMax, paged.</summary>
+    private void MapGoogleCalendar()
+    {
+        var google = App.MapGroup("/calendar/v3");
+        IResult Refused() => Results.Json(new { error = new { code = 401, message = "Invalid Credentials" } }, statusCode: 401);
+        google.MapGet("/users/me/calendarList", (HttpContext context) =>
+        {
+            var data = ReadData();
+            return !HasBearer(context, data) ? Refused() : Results.Json(new
+            {
+                kind = "calendar#calendarList",
+                items = data.Calendars.Select(c => new { kind = "calendar#calendarListEntry", id = c.Id, summary = c.Name, backgroundColor = c.Color, primary = c.IsDefault })
+            });
+        });
+        google.MapGet("/calendars/{id}/events", (HttpContext context, string id, DateTimeOffset timeMin, DateTimeOffset timeMax, string? pageToken) =>
+        {
+            var data = ReadData();
+            if (!HasBearer(context, data))
+                return Refused();
+            var calendar = data.Calendars.FirstOrDefault(c => c.Id == id);
+            if (calendar == null)
+                return Results.Json(new { error = new { code = 404, message = "Not Found" } }, statusCode: 404);
+            var timeZone = TimeZoneInfo.FindSystemTimeZoneById(data.TimeZone);
+            var events = calendar.Events.Where(e => e.Meets(timeZone, timeMin, timeMax)).OrderBy(e => e.Span(timeZone).Start).ToList();
+            var first = int.TryParse(pageToken, out var token) ? token : 0;
+            object Time(Event e, DateTimeOffset time) => e.IsAllDay
+                ? new { date = time.ToString("yyyy-MM-dd") }
+                : new { dateTime = time.ToString("yyyy-MM-ddTHH:mm:sszzz") };
+            return Results.Json(new
+            {
+                kind = "calendar#events",
+                summary = calendar.Name,
+                nextPageToken = first + data.PageSize < events.Count ? (first + data.PageSize).ToString() : null,
+                items = events.Skip(first).Take(data.PageSize).Select(e => new
+                {
+                    kind = "calendar#event", id = e.Id, summary = e.Subject, location = e.Location, description = e.Description,
+                    start = Time(e, e.Start), end = Time(e, e.End)
+                })
+            });
         });
     }
 

@@ -1,10 +1,10 @@
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
 using System;
 using System.Linq;
@@ -223,9 +223,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			}
 			else
 			{
-				result = (GoogleCalendarTimeline)timelineFactory.Create("Timelines_Google:GoogleCalendar", "Google Calendar");
+				result = (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, "Google Calendar");
 				result.SourceAddress = "";
-				result.SourceTypeName = "Timelines_Google:GoogleCalendar";
+				result.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
 				result.TimelineKey = uniqueUserLogin;
 			}
 
