@@ -48,6 +48,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 					TranslationPrefix,
 					t => t.TimelineType.GetDefaultDisplayName()));
 			timelineType.SetDefaultDisplayName(() => translator.GetTranslation("ManicTime.Plugin.OutlookCalendar.Name")).Enable(this);
+
+			sourceConfiguration.AddDayViewLoader<OutlookCalendarDayViewLoader>(SourceTypeName);
+			timelineConfiguration.AddActivityFetcher<OutlookCalendarActivityFetcher>(SourceTypeName);
 		}
 	}
 

@@ -52,6 +52,12 @@ namespace ManicTime.Client
                 .AddSingleton<ISourceTypeRegistry>(registry)
                 .AddSingleton<ITimelineFactory>(registry)
                 .AddSingleton<ITimelineEntityFactory>(registry)
+                .AddSingleton<ITypeRegistryConfigurator>(registry)
+                .AddSingleton<ISourceTypeManager>(registry)
+                .AddSingleton<ITimelineTypeManager>(registry)
+                .AddSingleton<ServiceConfigurators>()
+                .AddSingleton<ISourceServiceConfigurator>(s => s.GetRequiredService<ServiceConfigurators>())
+                .AddSingleton<ITimelineServiceConfigurator>(s => s.GetRequiredService<ServiceConfigurators>())
                 .AddSingleton<ITranslator, Translator>()
                 .AddSingleton<TimelinesMessageClient>()
                 .AddSingleton<IPE>();

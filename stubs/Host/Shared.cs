@@ -55,13 +55,21 @@ namespace Finkit.ManicTime.Shared
     }
 }
 
+namespace Finkit.ManicTime.Shared
+{
+    public static class Clock
+    {
+        public static DateTime Now() => DateTime.Now;
+    }
+}
+
 namespace Finkit.ManicTime.Shared.Logging
 {
     public static class ApplicationLog
     {
-        public static void WriteError(Exception exception) => Console.Error.WriteLine("error: " + exception.Message);
+        public static void WriteError(Exception exception) => Console.Error.WriteLine("log: " + exception.Message);
 
-        public static void WriteInfo(string format, params object[] args) => Console.Error.WriteLine("info: " + string.Format(format, args));
+        public static void WriteInfo(string format, params object[] args) => Console.Error.WriteLine("log: " + string.Format(format, args));
 
         public static void WriteDebug(Exception exception) => System.Diagnostics.Debug.WriteLine(exception.Message);
     }
@@ -87,6 +95,12 @@ namespace Finkit.ManicTime.Shared.Helpers
                 }
             }
         }
+    }
+
+    public static class RandomColorGenerator
+    {
+        /// <summary>A colour (0xRRGGBB) that looks random but is always the same for the same text.</summary>
+        public static int GetRandomColor(string text) => text.Aggregate(17, (hash, c) => unchecked(hash * 31 + c)) & 0xFFFFFF;
     }
 
     public static class UriParserHelper

@@ -81,9 +81,21 @@ namespace Finkit.ManicTime.Plugins.Timelines
 {
     public class TimelineType(PluginSpec? spec, string typeName, Func<string> getDefaultDisplayName)
     {
+        internal TypeRegistry? Registry { get; init; }
         public PluginSpec? Spec { get; } = spec;
         public string TypeName { get; } = typeName;
         public bool AllowMultipleInstances { get; private set; }
+        public Func<string> DefaultDisplayName { get; set; } = getDefaultDisplayName;
+
+        public void SetEnabled(bool enabled, object owner)
+        {
+            if (enabled)
+                Registry!.TimelineTypes[TypeName] = this;
+            else
+                Registry!.TimelineTypes.TryRemove(TypeName, out _);
+        }
+
+        public void AddTimeline(Func<Timeline> create) => Registry!.TimelineFactories[TypeName] = create;
 
         public TimelineType WithAllowMultipleInstances(bool allow)
         {
@@ -91,7 +103,7 @@ namespace Finkit.ManicTime.Plugins.Timelines
             return this;
         }
 
-        public string GetDefaultDisplayName() => getDefaultDisplayName();
+        public string GetDefaultDisplayName() => DefaultDisplayName();
     }
 
     public abstract class Timeline
@@ -159,7 +171,8 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
     }
 
     /// <summary>What the parts register, by timeline type name and by source type name.</summary>
-    public class TypeRegistry : ITimelineTypeRegistry, ISourceTypeRegistry, ITimelineFactory, Finkit.ManicTime.Plugins.ITimelineEntityFactory
+    public class TypeRegistry : ITimelineTypeRegistry, ISourceTypeRegistry, ITimelineFactory, Finkit.ManicTime.Plugins.ITimelineEntityFactory,
+        Finkit.ManicTime.Plugins.ITypeRegistryConfigurator, Finkit.ManicTime.Plugins.ISourceTypeManager, Finkit.ManicTime.Plugins.ITimelineTypeManager
     {
         private long lastGroupId;
         public ConcurrentDictionary<string, TimelineType> TimelineTypes { get; } = new();
@@ -169,6 +182,20 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
         public ConcurrentDictionary<string, Func<object>> AddTimelineViewModelFactories { get; } = new();
         public ConcurrentDictionary<string, Views.DayView.IDayViewLoader> DayViewLoaders { get; } = new();
         public ConcurrentDictionary<string, Plugins.IActivityFetcher> ActivityFetchers { get; } = new();
+        public ConcurrentDictionary<string, Func<object>> SourceViewFactories { get; } = new();
+        public List<System.Reflection.Assembly> SerializerAssemblies { get; } = new();
+        public List<Type> ContractTypes { get; } = new();
+
+        public Finkit.ManicTime.Plugins.TypeRegistration AddAssemblyContaining<T>() => new Finkit.ManicTime.Plugins.TypeRegistration(this).AddAssemblyContaining<T>();
+
+        public Finkit.ManicTime.Plugins.Registration AddSourceType(string sourceTypeName, Func<object> createView, Func<Timeline, string> getDisplayName) =>
+            new(_ =>
+            {
+                SourceTypes[sourceTypeName] = new SourceType(sourceTypeName, () => sourceTypeName, 0);
+                SourceViewFactories[sourceTypeName] = createView;
+            });
+
+        public TimelineType AddTimelineType(string typeName) => new(null, typeName, () => typeName) { Registry = this };
 
         public void RegisterTimeline(TimelineType timelineType) => TimelineTypes[timelineType.TypeName] = timelineType;
         public void RegisterTimelineFactory<T>(string typeName, Func<T> factory) where T : Timeline => TimelineFactories[typeName] = factory;

@@ -286,8 +286,8 @@ public class
 			bool isNew = base.State.EditedTimeline == null;
 			if (isNew)
 			{
-				create = (OutlookCalendarTimeline)timelineFactory.Create("OutlookCalendar", "OutlookCalendar");
-				create.SourceTypeName = "OutlookCalendar";
+				create = (OutlookCalendarTimeline)timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, "OutlookCalendar");
+				create.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
 			}
 			else
 			{
