@@ -37,6 +37,7 @@ public class StandInServer
         builder.WebHost.UseUrls(httpUrl, httpsUrl);
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.ConfigureHttpsDefaults(https => https.ServerCertificate = certificate));
         var server = new StandInServer(Path.GetFullPath(dataFile), builder.Build());
+        server.ReadData();
         server.MapGraph();
         server.MapExchangeWebServices();
         server.MapGoogleCalendar();
