@@ -6,6 +6,7 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using System.Text;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Time;
 using ManicTime.Client;
 using ManicTime.Client.Tracker;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
@@ -78,7 +79,9 @@ public static class Example
         var timeline = FindTimeline(host, name);
         var loader = host.Services.GetRequiredService<TypeRegistry>().DayViewLoaders[timeline.SourceTypeName!];
         var result = new TaskCompletionSource<string>();
-        loader.BeginLoad(new() { [timeline] = timeline.Timestamp }, date, date.AddDays(1).AddTicks(-1), (results, error) =>
+        var day = DateOnly.FromDateTime(date).DayNumber;
+        loader.BeginLoad(new() { [timeline] = timeline.Timestamp }, WindowsDayStartShiftHelper.AsStartDateTime(day, TimeSpan.Zero),
+            WindowsDayStartShiftHelper.AsEndDateTime(day, TimeSpan.Zero), (results, error) =>
             result.TrySetResult(error != null ? "error: " + error.Message : Print(results[timeline].Activities)));
         return result.Task.Wait(TimeSpan.FromMinutes(1)) ? result.Task.Result : "error: no answer from the loader";
     }

@@ -59,6 +59,13 @@ public class StandInServer
     private static IResult Refused(string message) =>
         Results.Json(new { error = new { code = "InvalidAuthenticationToken", message } }, statusCode: 401);
 
+    /// <summary>The calendar's events that meet [from, to), by their start; all-day dates count in the mailbox time zone.</summary>
+    private static List<Event> EventsMeeting(Data data, Calendar calendar, DateTimeOffset from, DateTimeOffset to)
+    {
+        var timeZone = TimeZoneInfo.FindSystemTimeZoneById(data.TimeZone);
+        return calendar.Events.Where(e => e.Meets(timeZone, from, to)).OrderBy(e => e.Span(timeZone).Start).ToList();
+    }
+
     /// <summary>Microsoft Graph: the calendars, a calendar's view between two times (paged), the mailbox time zone.</summary>
     private void MapGraph()
     {
@@ -79,16 +86,15 @@ public class StandInServer
             var calendar = data.Calendars.FirstOrDefault(c => c.Id == id);
             if (calendar == null)
                 return Results.Json(new { error = new { code = "ErrorItemNotFound", message = "The calendar was not found." } }, statusCode: 404);
-            var timeZone = TimeZoneInfo.FindSystemTimeZoneById(data.TimeZone);
-            var events = calendar.Events.Where(e => e.Meets(timeZone, startDateTime, endDateTime)).OrderBy(e => e.Span(timeZone).Start).ToList();
+            var events = EventsMeeting(data, calendar, startDateTime, endDateTime);
             var first = int.TryParse(context.Request.Query["$skip"], out var s) ? s : 0;
             var page = events.Skip(first).Take(data.PageSize).Select(e => new
             {
                 id = e.Id,
                 subject = e.Subject,
                 isAllDay = e.IsAllDay,
-                start = GraphTime(e, e.IsAllDay ? e.Start : e.Start.ToUniversalTime()),
-                end = GraphTime(e, e.IsAllDay ? e.End : e.End.ToUniversalTime()),
+                start = GraphTime(e, e.Start),
+                end = GraphTime(e, e.End),
                 location = new { displayName = e.Location ?? "" },
                 categories = e.Categories
             });
@@ -126,8 +132,7 @@ public class StandInServer
             var calendar = data.Calendars.FirstOrDefault(c => c.Id == id);
             if (calendar == null)
                 return Results.Json(new { error = new { code = 404, message = "Not Found" } }, statusCode: 404);
-            var timeZone = TimeZoneInfo.FindSystemTimeZoneById(data.TimeZone);
-            var events = calendar.Events.Where(e => e.Meets(timeZone, timeMin, timeMax)).OrderBy(e => e.Span(timeZone).Start).ToList();
+            var events = EventsMeeting(data, calendar, timeMin, timeMax);
             var first = int.TryParse(pageToken, out var token) ? token : 0;
             object Time(Event e, DateTimeOffset time) => e.IsAllDay
                 ? new { date = time.ToString("yyyy-MM-dd") }

@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ManicTime.Office365Calendar.Models;
@@ -24,7 +23,7 @@ public class DataAccessApi
 
     /// <summary>The calendar view (occurrences of the items between the two times), page by page.</summary>
     public async IAsyncEnumerable<Office365CalendarItem> GetCalendarItemsForCalendar(string accessToken, string calendarId,
-        DateTime from, DateTime to, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+        DateTime from, DateTime to)
     {
         var url = $"{BaseUrl}me/calendars/{Uri.EscapeDataString(calendarId)}/calendarView" +
                   $"?startDateTime={Uri.EscapeDataString(from.ToUniversalTime().ToString("o"))}" +
