@@ -71,7 +71,7 @@ public class ExchangeCalendarTests(HostFixture fixture)
     {
         fixture.Host.Services.GetRequiredService<Office365Credentials>().SetGlobalCredentialsFromTimelineOptions(Timeline("Office"));
         var calendars = await fixture.Host.Services.GetRequiredService<Office365CalendarService>().GetCalendarViewModelItems();
-        Assert.Equal(["work:Work:True:FF3366FF", "home:Home:False:FF33AA33"],
+        Assert.Equal(["work:Work:True:FF3366FF", "home:Home:False:FF6794EB"],
             calendars.Select(c => $"{c.Id}:{c.Name}:{c.IsChecked}:{c.CalendarColor.ToArgb():X8}"));
     }
 

@@ -47,14 +47,14 @@ public class GoogleCalendarTests(HostFixture fixture)
         var timeline = fixture.Host.Services.GetRequiredService<TimelinesMessageClient>().Saved.Values.First(t => t.DisplayName == "Google");
         var day = DateOnly.Parse("2026-12-18").DayNumber;
         var groups = Registry.ActivityFetchers[Type].Enumerate(timeline, day, day, null!, default).GroupBy(a => a.Group).ToArray();
-        Assert.Equal(["Work:3366FF", "Home:33AA33"], groups.Select(g => $"{g.Key!.DisplayName}:{g.Key.Color:X6}"));
+        Assert.Equal(["Work:3366FF", "Home:6794EB"], groups.Select(g => $"{g.Key!.DisplayName}:{g.Key.Color:X6}"));
     }
 
     [Fact]
     public async Task WizardListsAccountCalendars()
     {
         var calendars = await fixture.Host.Services.GetRequiredService<GoogleCalendarService>().GetCalendarList("google-example");
-        Assert.Equal(["work:Work:#3366FF", "home:Home:#33AA33"], calendars.Select(c => $"{c.Id}:{c.Name}:{c.Color}"));
+        Assert.Equal(["work:Work:#3366FF", "home:Home:"], calendars.Select(c => $"{c.Id}:{c.Name}:{c.Color}"));
     }
 
     [Fact]

@@ -117,7 +117,7 @@ public static class ExchangeCalendarImporter
     {
         group.DisplayName = name;
         group.DisplayKey = group.DisplayName;
-        group.Color = color != null ? ColorHelper.ToRgb(color) : ColorHelper.RgbValuesToColor(103, 148, 235);
+        group.Color = !string.IsNullOrEmpty(color) ? ColorHelper.ToRgb(color) : ColorHelper.RgbValuesToColor(103, 148, 235);
         group.SourceId = name;
 
         return group;
