@@ -66,11 +66,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 {
                 }
 
-                var searchFilter = "@SQL=\"http://schemas.microsoft.com/mapi/proptag/0x00600040\" <= '" + to.ToString("yyyy-MM-dd") + "' and \"http://schemas.microsoft.com/mapi/proptag/0x00600040\" > '" + from.ToString("yyyy-MM-dd") + "'";
+                var searchFilter = "@SQL=\"http://schemas.microsoft.com/mapi/proptag/0x00600040\" < '" + to.AddDays(1).ToString("yyyy-MM-dd") + "' and \"http://schemas.microsoft.com/mapi/proptag/0x00610040\" > '" + from.ToString("yyyy-MM-dd") + "'";
                 foreach (var outlookCalendar in outlookCalendars)
                 {
                     var folder = outlookCalendar.OutlookCalendarId == null ? Invoke(nameSpace, "GetDefaultFolder", BindingFlags.InvokeMethod, 9) : Invoke(nameSpace, "GetFolderFromID", BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId);
-                    var calendar = Invoke(folder, "GetCalendar", BindingFlags.InvokeMethod);
+                    var calendar = Invoke(folder, "Items", BindingFlags.GetProperty);
                     var group = getNewGroup.Invoke();
                     group.DisplayName = outlookCalendar.Name;
                     group.DisplayKey = group.DisplayName;
@@ -168,7 +168,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                 outlookApplication = Activator.CreateInstance(officeType);
                 var mapi = Invoke(outlookApplication, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
-                var stores = Invoke(mapi, "Stores", BindingFlags.GetProperty);
+                var stores = Invoke(mapi, "Folders", BindingFlags.GetProperty);
 
                 var result = new List<OutlookCalendarFolder>();
                 AddSubFolders(result, "", stores, 0);
@@ -185,7 +185,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
         static void AddSubFolders(List<OutlookCalendarFolder> result, string prefix, object folders, int level)
         {
-            var folder = Invoke(folders, "Item", BindingFlags.InvokeMethod);
+            var folder = Invoke(folders, "GetFirst", BindingFlags.InvokeMethod);
 
             while (folder != null)
             {
@@ -215,7 +215,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 finally
                 {
                     Marshal.ReleaseComObject(folder);
-                    folder = Invoke(folders, "Next", BindingFlags.InvokeMethod);
+                    folder = Invoke(folders, "GetNext", BindingFlags.InvokeMethod);
                 }
             }
         }
