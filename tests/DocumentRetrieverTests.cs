@@ -36,10 +36,14 @@ public class DocumentRetrieverTests(HostFixture fixture)
         Assert.Equal("document: https://example.org/a | https://example.org/a | Website\nstatus SocketStatusProvider: Sleeping",
             fixture.Run("window firefox 4242 Example"));
 
-        Send("""{"ProcessName":"firefox.exe","Title":"Other","IsPrivate":false,"DocumentType":"File","Document":"file:///tmp/a.pdf"}""",
+        Send("""{"ProcessName":"chrome.exe","Title":"Other","IsPrivate":false,"DocumentType":"File","Document":"file:///tmp/a.pdf"}""",
             () => DocumentSocketServer.GetDocument("chrome", 4243) != null);
         Assert.Equal("document: file:///tmp/a.pdf | file:///tmp/a.pdf | File\nstatus SocketStatusProvider: Active",
             fixture.Run("window chrome 4243 Other"));
+
+        using var page = new WebSocket("ws://127.0.0.1:5349/document") { Origin = "https://example.org" };
+        page.Connect();
+        Assert.NotEqual(WebSocketState.Open, page.ReadyState);
     }
 
     [Theory]

@@ -6,6 +6,8 @@ using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 using Google.Apis.Auth.OAuth2;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -48,6 +50,10 @@ public class GoogleCalendarTests(HostFixture fixture)
         var day = DateOnly.Parse("2026-12-18").DayNumber;
         var groups = Registry.ActivityFetchers[Type].Enumerate(timeline, day, day, null!, default).GroupBy(a => a.Group).ToArray();
         Assert.Equal(["Work:3366FF", "Home:6794EB"], groups.Select(g => $"{g.Key!.DisplayName}:{g.Key.Color:X6}"));
+
+        var importer = fixture.Host.Services.GetRequiredService<GoogleCalendarImporter>();
+        var range = importer.GetEvents("google-example", () => new Group(), () => new Activity(), ["work"], new DateTime(2026, 12, 18), new DateTime(2026, 12, 21));
+        Assert.Contains(range, a => a.DisplayName == "Planning");
     }
 
     [Fact]
@@ -55,6 +61,26 @@ public class GoogleCalendarTests(HostFixture fixture)
     {
         var calendars = await fixture.Host.Services.GetRequiredService<GoogleCalendarService>().GetCalendarList("google-example");
         Assert.Equal(["work:Work:#3366FF", "home:Home:"], calendars.Select(c => $"{c.Id}:{c.Name}:{c.Color}"));
+    }
+
+    [Fact]
+    public async Task WizardShowsTheErrorWhenTheEditedTimelinesCalendarsDoNotLoad()
+    {
+        var wizard = (AddGoogleCalendarTimelineViewModel)Registry.AddTimelineViewModelFactories[GoogleCalendarPlugin.SourceTypeName]();
+        wizard.State = new TimelineEditorWizardState { EditedTimeline = fixture.Host.Services.GetRequiredService<TimelinesMessageClient>().Saved.Values.First(t => t.DisplayName == "Google") };
+        var baseUrl = Environment.GetEnvironmentVariable("GOOGLE_CALENDAR_BASE_URL");
+        Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_BASE_URL", "http://127.0.0.1:1/calendar/v3/");
+        try
+        {
+            wizard.OnViewLoaded(false);
+            for (var i = 0; i < 250 && wizard.Error == null; i++)
+                await Task.Delay(20);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_BASE_URL", baseUrl);
+        }
+        Assert.NotNull(wizard.Error);
     }
 
     [Fact]

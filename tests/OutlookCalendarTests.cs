@@ -15,7 +15,8 @@ public class OutlookCalendarTests(HostFixture fixture)
     public void RegistersViewTimelineLoaderAndFetcherForItsSourceType()
     {
         Assert.True(Registry.SourceViewFactories.ContainsKey(OutlookCalendarPlugin.SourceTypeName));
-        Assert.IsType<OutlookCalendarTimeline>(Registry.TimelineFactories[OutlookCalendarPlugin.TimelineTypeName]());
+        var timeline = Assert.IsType<OutlookCalendarTimeline>(Registry.TimelineFactories[OutlookCalendarPlugin.TimelineTypeName]());
+        Assert.Equal(OutlookCalendarPlugin.TimelineTypeName, timeline.TypeName);
         Assert.Equal("ManicTime.Plugin.OutlookCalendar.Name", Registry.TimelineTypes[OutlookCalendarPlugin.TimelineTypeName].GetDefaultDisplayName());
         Assert.Contains(typeof(OutlookCalendar), Registry.ContractTypes);
         Assert.IsType<OutlookCalendarDayViewLoader>(Registry.DayViewLoaders[OutlookCalendarPlugin.SourceTypeName]);

@@ -128,9 +128,9 @@ public static class ExchangeCalendarImporter
     {
         var activities = new List<Activity>();
         var group = getNewGroup();
-        group.DisplayKey = group.DisplayName;
         group.SourceId = "Calendar items";
         group.DisplayName = "Calendar items";
+        group.DisplayKey = group.DisplayName;
         group.Color = ColorHelper.RgbValuesToColor(103, 148, 235);
         foreach (var item in items)
         {

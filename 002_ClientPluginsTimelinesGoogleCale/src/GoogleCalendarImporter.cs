@@ -43,14 +43,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                         {
                             var eventStartDateTime = ee.StartTime;
                             if (DateTimeHelper.FromUnshiftedDateTime(eventStartDateTime.DateTime) >
-                                from.AsStartDate(dayStartShift))
+                                to.AsStartDate(dayStartShift))
                             {
                                 return false;
                             }
 
                             var eventEndDateTime = ee.EndTime;
                             if (DateTimeHelper.FromUnshiftedDateTime(eventEndDateTime.DateTime) <
-                                to.AsStartDate(dayStartShift))
+                                from.AsStartDate(dayStartShift))
                             {
                                 return false;
                             }

@@ -144,6 +144,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         Marshal.ReleaseComObject(existingAppointment);
                         existingAppointment = Invoke(restrictedItems, "GetNext", BindingFlags.InvokeMethod);
                     }
+                    Marshal.ReleaseComObject(restrictedItems);
                     Marshal.ReleaseComObject(calendar);
                     Marshal.ReleaseComObject(folder);
                 }

@@ -44,8 +44,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 			timelineType.AddTimeline(
 				() => new OutlookCalendarTimeline(
 					timelineType,
-					TranslationPrefix,
-					TranslationPrefix,
+					TimelineTypeName,
+					TimelineTypeName,
 					t => t.TimelineType.GetDefaultDisplayName()));
 			timelineType.SetDefaultDisplayName(() => translator.GetTranslation("ManicTime.Plugin.OutlookCalendar.Name")).Enable(this);
 

@@ -11,6 +11,7 @@ public class DocumentExtension : WebSocketBehavior
     public DocumentExtension()
     {
         IgnoreExtensions = true;
+        OriginValidator = origin => string.IsNullOrEmpty(origin) || origin.Contains("-extension://");
     }
 
     protected override void OnMessage(MessageEventArgs e)

@@ -17,10 +17,10 @@ public class DocumentSocketServer
     public static Dictionary<string, string> _mapProcessNames = new()
     {
         { "firefox", "firefox.exe"},
-        { "chrome", "firefox.exe"},
-        { "vivaldi", "firefox.exe"},
-        { "msedge", "firefox.exe"},
-        { "brave", "firefox.exe"}
+        { "chrome", "chrome.exe"},
+        { "vivaldi", "vivaldi.exe"},
+        { "msedge", "msedge.exe"},
+        { "brave", "brave.exe"}
     };
     #endregion
     #region props
@@ -122,7 +122,11 @@ public class DocumentSocketServer
         browserMessage ??= DocumentCacheByProcessName.GetValueOrDefault(_mapProcessNames.GetValueOrDefault(processName.ToLower())?.ToLower() ?? processName.ToLower());
         return browserMessage;
     }
-    private void Removetimeouts(object sender, System.Timers.ElapsedEventArgs e) => StartServer();
+    private void Removetimeouts(object sender, System.Timers.ElapsedEventArgs e)
+    {
+        if (_webSocketServer?.IsListening != true)
+            StartServer();
+    }
     #endregion
     #region server
 
@@ -130,7 +134,7 @@ public class DocumentSocketServer
     WebSocketServer _webSocketServer;
     private void StartServer()
     {
-        _webSocketServer = new WebSocketServer(_port);
+        _webSocketServer = new WebSocketServer(System.Net.IPAddress.Loopback, _port);
         _webSocketServer.KeepClean = true;
         _webSocketServer.KeepClean = false;
         _webSocketServer.AddWebSocketService<DocumentExtension>("/document");

@@ -132,7 +132,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			{
 				Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["Timelines_Google:GoogleCalendar"] : State.EditedTimeline.DisplayName;
 
-				await LoadCalendars();
+				try
+				{
+					await LoadCalendars();
+				}
+				catch (Exception e)
+				{
+					Error = e;
+				}
 			}
 			
 			var editedTimelineIsNull = State.EditedTimeline == null;
