@@ -47,7 +47,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 					TimelineTypeName,
 					TimelineTypeName,
 					t => t.TimelineType.GetDefaultDisplayName()));
-			timelineType.SetDefaultDisplayName(() => translator.GetTranslation("ManicTime.Plugin.OutlookCalendar.Name")).Enable(this);
+			timelineType.SetDefaultDisplayName(() => translator.GetTranslation(TranslationPrefix)).Enable(this);
 
 			sourceConfiguration.AddDayViewLoader<OutlookCalendarDayViewLoader>(SourceTypeName);
 			timelineConfiguration.AddActivityFetcher<OutlookCalendarActivityFetcher>(SourceTypeName);
