@@ -43,7 +43,7 @@ public static class ExchangeCalendarImporter
     private static Activity[] GetEvents(
         Func<Activity> getNewActivity,
         Func<Group> getNewGroup,
-        CalendarWithItems[] getCalendarItems,
+        CalendarWithItems[] calendarsWithItems,
         DateTime from,
         DateTime to,
         TimeSpan dayStartShift,
@@ -52,7 +52,7 @@ public static class ExchangeCalendarImporter
     {
         var activities = new List<Activity>();
         var office365Timezone = TimeZoneInfo.FindSystemTimeZoneById(selectedTimezone.TimeZone);
-        foreach (var calendarWithItems in getCalendarItems)
+        foreach (var calendarWithItems in calendarsWithItems)
         {
             var group = hasNoSelectedCalendar
                 ? getNewGroup().SetDefaultCalendarGroup()
@@ -76,7 +76,7 @@ public static class ExchangeCalendarImporter
                 activity.DisplayName = item.Subject + (string.IsNullOrEmpty(item.Location?.DisplayName)
                     ? ""
                     : " (" + item.Location.DisplayName + ")") + (item.Categories != null && item.Categories.Count > 0
-                    ? " [" + String.Join(", ", (List<object>)item.Categories) + "]"
+                    ? " [" + String.Join(", ", item.Categories) + "]"
                     : "");
                 var description = item.Subject;
                 activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
@@ -158,7 +158,7 @@ public static class ExchangeCalendarImporter
             else
             {
                 activity.StartTime = from > item.Start.ToLocalTime() ? from : item.Start.ToLocalTime();
-                activity.EndTime = @to < item.End.ToLocalTime() ? to : item.End.ToLocalTime();
+                activity.EndTime = to < item.End.ToLocalTime() ? to : item.End.ToLocalTime();
             }
 
             activity.Group = group;

@@ -23,14 +23,14 @@ public class ExchangeCalendarPlugin
         Func<AddExchangeCalendarSourceTimelineViewModel> createAddExchangeCalendarSourceTimelineViewModel,
         ExchangeCalendarActivityFetcher exchangeCalendarActivityFetcher)
     {
-        TimelineType timelinetype =
+        TimelineType timelineType =
             new TimelineType(pluginContext.Spec, ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
                     () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Timeline.DisplayName"))
                 .WithAllowMultipleInstances(true);
-        timelineTypeRegistry.RegisterTimeline(timelinetype);
+        timelineTypeRegistry.RegisterTimeline(timelineType);
         timelineTypeRegistry.RegisterTimelineFactory<ExchangeCalendarTimeline>(
             ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () =>
-                new ExchangeCalendarTimeline(timelinetype,
+                new ExchangeCalendarTimeline(timelineType,
                     ExchangeCalendarLoaderPluginConstants.TimelineTypeName, "2025.1.3.0",
                     t => t.TimelineType.GetDefaultDisplayName()));
         timelineTypeRegistry.RegisterTimelineEntityFactory(ExchangeCalendarLoaderPluginConstants.TimelineTypeName,

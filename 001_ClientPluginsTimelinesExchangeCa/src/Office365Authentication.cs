@@ -66,7 +66,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 var result = await application.AcquireTokenSilent(AuthenticationConstants.GraphScopes, existingAccounts.FirstOrDefault())
                     .ExecuteAsync();
 
-                myGlobalCredentials.SetGlobalCredentials(result, serializedTokenCache, "MsalV3");
+                myGlobalCredentials.SetGlobalCredentials(result, serializedTokenCache, MsalV3TokenCacheFormatVersion);
             }
             catch (Exception e)
             {

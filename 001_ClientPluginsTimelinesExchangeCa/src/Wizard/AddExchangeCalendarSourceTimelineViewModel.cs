@@ -173,11 +173,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 		{
 			base.OnViewLoaded(isReloaded);
 
-			if (!(State.EditedTimeline == null))
+			if (State.EditedTimeline != null)
 			{
 				Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["Exchange calendar"] : State.EditedTimeline.DisplayName;
-				TimeSpan updateInterval = State.EditedTimeline.UpdateInterval;
-				UpdateInterval = updateInterval.TotalSeconds.ToString(CultureInfo.InvariantCulture);
+				UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString(CultureInfo.InvariantCulture);
 				ExchangeCalendarTimeline editedTimeline = (ExchangeCalendarTimeline)State.EditedTimeline;
 				if (editedTimeline.AccessToken != null)
 				{
@@ -208,7 +207,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 			catch (Exception x)
 			{
 				Error = x;
-				Application.Current.Dispatcher.Invoke((Func<bool>)ServiceErrorDialog);
+				Application.Current.Dispatcher.Invoke(ServiceErrorDialog);
 				ApplicationLog.WriteError(x);
 				ConnectionStatusVisible = true;
 				CalendarListVisible = false;
@@ -227,7 +226,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 			ExchangeCalendarTimeline editedTimeline = (ExchangeCalendarTimeline)State.EditedTimeline;
 			Office365CalendarViewModelItem[] viewModelItems = await office365Calendar.GetCalendarViewModelItems();
 			CalendarList = viewModelItems;
-			if (!(editedTimeline == null) && !(editedTimeline.SelectedCalendars == null))
+			if (editedTimeline != null && editedTimeline.SelectedCalendars != null)
 			{
 				viewModelItems.Each(a =>
 				{
@@ -241,7 +240,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
 		int GetSelectedColor()
 		{
-			if (!(State.EditedTimeline == null))
+			if (State.EditedTimeline != null)
 			{
 				return ((ExchangeCalendarTimeline)State.EditedTimeline).Color;
 			}
@@ -253,33 +252,33 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 		{
 			try
 			{
-				ExchangeCalendarTimeline editedTimeline2;
+				ExchangeCalendarTimeline editedTimeline;
 				if (State.EditedTimeline == null)
 				{
-					editedTimeline2 = (ExchangeCalendarTimeline)timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName);
-					editedTimeline2.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
+					editedTimeline = (ExchangeCalendarTimeline)timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName);
+					editedTimeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
 				}
 				else
 				{
-					editedTimeline2 = (ExchangeCalendarTimeline)State.EditedTimeline;
+					editedTimeline = (ExchangeCalendarTimeline)State.EditedTimeline;
 				}
 
-				editedTimeline2.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["Exchange Calendar"];
-				editedTimeline2.UpdateInterval = TimeSpan.FromSeconds((long)(string.IsNullOrEmpty(UpdateInterval) ? 900 : int.Parse(UpdateInterval)));
-				editedTimeline2.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(credentials.ValidUntilUtc);
-				((ConcurrentDictionary<string, object>)editedTimeline2.Properties).TryRemove(ExchangeCalendarLoaderPluginConstants.CodeVerifierPropertyKey, out object propertyValue);
-				editedTimeline2.SerializedTokenCacheFormat = credentials.SerializedTokenCacheFormat;
-				((ConcurrentDictionary<string, object>)editedTimeline2.Properties).TryRemove(ExchangeCalendarLoaderPluginConstants.AuthorizationCodePropertyKey, out propertyValue);
-				editedTimeline2.Color = GetSelectedColor();
-				editedTimeline2.AccessToken = credentials.AccessToken;
+				editedTimeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["Exchange Calendar"];
+				editedTimeline.UpdateInterval = TimeSpan.FromSeconds(string.IsNullOrEmpty(UpdateInterval) ? 900 : int.Parse(UpdateInterval));
+				editedTimeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(credentials.ValidUntilUtc);
+				((ConcurrentDictionary<string, object>)editedTimeline.Properties).TryRemove(ExchangeCalendarLoaderPluginConstants.CodeVerifierPropertyKey, out _);
+				editedTimeline.SerializedTokenCacheFormat = credentials.SerializedTokenCacheFormat;
+				((ConcurrentDictionary<string, object>)editedTimeline.Properties).TryRemove(ExchangeCalendarLoaderPluginConstants.AuthorizationCodePropertyKey, out _);
+				editedTimeline.Color = GetSelectedColor();
+				editedTimeline.AccessToken = credentials.AccessToken;
 				if (credentials.SerializedTokenCache != null)
 				{
-					editedTimeline2.SerializedTokenCache = credentials.SerializedTokenCache.Select((byte a) => (int)a).ToArray();
+					editedTimeline.SerializedTokenCache = credentials.SerializedTokenCache.Select(a => (int)a).ToArray();
 				}
 
-				editedTimeline2.SourceAddress = "";
-				Office365CalendarViewModelItem[] array = CalendarList.Where((Office365CalendarViewModelItem a) => a.IsChecked).ToArray();
-				if (!array.Any())
+				editedTimeline.SourceAddress = "";
+				Office365CalendarViewModelItem[] selectedCalendars = CalendarList.Where(a => a.IsChecked).ToArray();
+				if (!selectedCalendars.Any())
 				{
 					ViewHelper.ShowMessage(Application.Current.MainWindow, Translation.Current["Select at least one calendar to import."], Translation.Current["No calendars selected"],
 						MessageButtons.Ok);
@@ -288,14 +287,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 				}
 
 				NoCalendarsSelectedMessageVisible = false;
-				editedTimeline2.SelectedCalendars = array.Select((Office365CalendarViewModelItem a) => a.Id).ToArray();
+				editedTimeline.SelectedCalendars = selectedCalendars.Select(a => a.Id).ToArray();
 				if (State.EditedTimeline == null)
 				{
-					State.AddTimeline(editedTimeline2);
+					State.AddTimeline(editedTimeline);
 				}
 				else
 				{
-					State.UpdateTimeline(editedTimeline2);
+					State.UpdateTimeline(editedTimeline);
 				}
 
 				return true;
@@ -333,7 +332,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
 		public override Task<bool> CanMoveToNextPage()
 		{
-			return Task.Run(() => Application.Current.Dispatcher.Invoke((Func<bool>)(() =>
+			return Task.Run(() => Application.Current.Dispatcher.Invoke(() =>
 			{
 				if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
 				{
@@ -345,7 +344,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 				}
 				ConnectionStatusVisible = NoCalendarsSelectedMessageVisible == false;
 				return false;
-			})));
+			}));
 		}
 	}
 }
