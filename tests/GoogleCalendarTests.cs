@@ -91,7 +91,7 @@ public class GoogleCalendarTests(HostFixture fixture)
         wizard.CalendarList = [new GoogleCalendarListItem { Id = "home" }, new GoogleCalendarListItem { Id = "work" }];
         typeof(AddGoogleCalendarTimelineViewModel).GetField("userCredential", BindingFlags.NonPublic | BindingFlags.Instance)!
             .SetValue(wizard, RuntimeHelpers.GetUninitializedObject(typeof(UserCredential)));
-        var save = typeof(AddGoogleCalendarTimelineViewModel).GetMethod("ApplicationStateChanged", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var save = typeof(AddGoogleCalendarTimelineViewModel).GetMethod("SaveTimeline", BindingFlags.NonPublic | BindingFlags.Instance)!;
         Assert.False((bool)save.Invoke(wizard, null)!);
         Assert.IsType<ArgumentException>(wizard.Error);
 

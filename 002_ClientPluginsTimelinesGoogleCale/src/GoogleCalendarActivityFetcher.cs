@@ -41,11 +41,11 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
     /// <inheritdoc />
     public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string? query, DefaultNodeBehavior defaultNodeBehavior)
     {
-        var googleCalendarTimeline = (timeline as GoogleCalendarTimeline);
+        var googleCalendarTimeline = timeline as GoogleCalendarTimeline;
         DayStartShift dayStartShift = globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
         for (var day = endDate; day >= startDate; day--)
         {
-            var events = googleCalendarImporter.GetEvents(googleCalendarTimeline!.TimelineKey, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), googleCalendarTimeline.CalendarsToShow, WindowsDayStartShiftHelper.AsStartDateTime(day, (TimeSpan)dayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(day, (TimeSpan)dayStartShift));
+            var events = googleCalendarImporter.GetEvents(googleCalendarTimeline!.TimelineKey, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), googleCalendarTimeline.CalendarsToShow, WindowsDayStartShiftHelper.AsStartDateTime(day, dayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(day, dayStartShift));
             foreach (var a in events.OrderByDescending(a => a.EndTime))
                 yield return a;
         }

@@ -142,8 +142,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				}
 			}
 			
-			var editedTimelineIsNull = State.EditedTimeline == null;
-			AuthorizeCommand.CanExecute = editedTimelineIsNull;
+			AuthorizeCommand.CanExecute = State.EditedTimeline == null;
 		}
 
 		private async void Authorize()
@@ -214,7 +213,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			CalendarListVisible = true;
 		}
 
-		private bool ApplicationStateChanged()
+		private bool SaveTimeline()
 		{
 			ConnectionStatusVisible = false;
 
@@ -261,12 +260,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
 		public override bool IsLastPage => true;
 
-		public override async Task<bool> CanMoveToNextPage() => await System.Threading.Tasks.Task.Factory.StartNew(() => System.Windows.Application.Current.Dispatcher.Invoke(() => ApplicationStateChanged()));
+		public override async Task<bool> CanMoveToNextPage() => await Task.Factory.StartNew(() => System.Windows.Application.Current.Dispatcher.Invoke(() => SaveTimeline()));
 
 		private async Task<bool> GetCredentialsAsync(System.Threading.CancellationToken cancellationToken)
 		{
-			var credentials = await googleCalendarService.GetCredentialsAsync(uniqueUserLogin, cancellationToken);
-			userCredential = credentials;
+			userCredential = await googleCalendarService.GetCredentialsAsync(uniqueUserLogin, cancellationToken);
 			return userCredential != null;
 		}
 	}
