@@ -36,9 +36,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     outlookTimeline.UseCategories,
                     () => _timelineEntityFactory.Create<Group>(outlookTimeline),
                     () => _timelineEntityFactory.Create<Activity>(outlookTimeline),
-                    WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan)dayStartShift),
-                    WindowsDayStartShiftHelper.AsEndDateTime(date, (TimeSpan)dayStartShift),
-                    (TimeSpan)dayStartShift);
+                    WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift),
+                    WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift),
+                    dayStartShift);
 
                 var todayActivities = activities.OrderByDescending(a => a.EndTime);
                 foreach (var activity in todayActivities)

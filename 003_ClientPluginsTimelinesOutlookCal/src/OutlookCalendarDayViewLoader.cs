@@ -27,7 +27,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
         public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
         {
-            ThreadHelper.QueueUserWorkItem(new Action(delegate()
+            ThreadHelper.QueueUserWorkItem(() =>
             {
                 try
                 {
@@ -47,7 +47,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                         () => _timelineEntityFactory.Create<Activity>(outlookTimeline),
                                         fromLocalTime,
                                         toLocalTime,
-                                        (TimeSpan)_globalAppSettings.GetSnapshot(null, false).GetDayStartShift()),
+                                        _globalAppSettings.GetSnapshot(null, false).GetDayStartShift()),
                                     new Folder[0],
                                     null)), null);
                         }
@@ -63,7 +63,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     ApplicationLog.WriteError(ex);
                     onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
                 }
-            }));
+            });
         }
     }
 }

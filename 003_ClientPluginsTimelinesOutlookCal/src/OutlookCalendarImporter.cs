@@ -51,14 +51,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     var categories = (System.Collections.IEnumerable)Invoke(nameSpace, "Categories", BindingFlags.GetProperty);
                     foreach (var category in categories)
                     {
-                        var defaultGroup = getNewGroup.Invoke();
+                        var categoryGroup = getNewGroup();
 
-                        var defaultGroupColor = Invoke(category, "Color", BindingFlags.GetProperty);
-                        defaultGroup.Color = OutlookGroups.MapOutlookColorToColor((int)defaultGroupColor);
-                        defaultGroup.DisplayName = Invoke(category, "Name", BindingFlags.GetProperty).ToString();
-                        defaultGroup.DisplayKey = defaultGroup.DisplayName;
-                        ((TimelineEntity)defaultGroup).SourceId = defaultGroup.DisplayName;
-                        outlookGroups.Add(defaultGroup);
+                        var categoryColor = Invoke(category, "Color", BindingFlags.GetProperty);
+                        categoryGroup.Color = OutlookGroups.MapOutlookColorToColor((int)categoryColor);
+                        categoryGroup.DisplayName = Invoke(category, "Name", BindingFlags.GetProperty).ToString();
+                        categoryGroup.DisplayKey = categoryGroup.DisplayName;
+                        categoryGroup.SourceId = categoryGroup.DisplayName;
+                        outlookGroups.Add(categoryGroup);
                     }
                     Marshal.ReleaseComObject(categories);
                 }
@@ -71,11 +71,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 {
                     var folder = outlookCalendar.OutlookCalendarId == null ? Invoke(nameSpace, "GetDefaultFolder", BindingFlags.InvokeMethod, 9) : Invoke(nameSpace, "GetFolderFromID", BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId);
                     var calendar = Invoke(folder, "Items", BindingFlags.GetProperty);
-                    var group = getNewGroup.Invoke();
+                    var group = getNewGroup();
                     group.DisplayName = outlookCalendar.Name;
                     group.DisplayKey = group.DisplayName;
                     group.Color = outlookCalendar.Color;
-                    ((TimelineEntity)group).SourceId = outlookCalendar.OutlookCalendarId;
+                    group.SourceId = outlookCalendar.OutlookCalendarId;
                     outlookGroups.SetDefaultGroup(group);
                     Invoke(calendar, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
                     Invoke(calendar, "IncludeRecurrences", BindingFlags.SetProperty, true);
@@ -94,27 +94,27 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         {
                             var displayName = Invoke(existingAppointment, "Subject", BindingFlags.GetProperty).ToString();
 
-                            var id = Invoke(existingAppointment, "Categories", BindingFlags.GetProperty).ToString();
+                            var appointmentCategories = Invoke(existingAppointment, "Categories", BindingFlags.GetProperty).ToString();
                             var location = Invoke(existingAppointment, "Location", BindingFlags.GetProperty).ToString();
                             var description = Invoke(existingAppointment, "Body", BindingFlags.GetProperty).ToString();
-                            var outlookActivity = getNewActivity.Invoke();
+                            var outlookActivity = getNewActivity();
 
-                            ((TimelineEntity)outlookActivity).SourceId = id;
+                            outlookActivity.SourceId = appointmentCategories;
                             outlookActivity.DisplayName = displayName + (!string.IsNullOrEmpty(location) ? " (" + location + ")" : "");
                             if (useCategories)
                             {
-                                outlookActivity.Group = outlookGroups.GetGroup(id);
+                                outlookActivity.Group = outlookGroups.GetGroup(appointmentCategories);
                             }
                             else
                             {
                                 var groupSource = displayName;
                                 if (!outlookAppointmentDictionary.ContainsKey(groupSource.ToLower()))
                                 {
-                                    var newGroup = getNewGroup.Invoke();
+                                    var newGroup = getNewGroup();
                                     newGroup.DisplayName = groupSource;
                                     newGroup.DisplayKey = newGroup.DisplayName;
                                     newGroup.Color = RandomColorGenerator.GetRandomColor(groupSource);
-                                    ((TimelineEntity)newGroup).SourceId = groupSource;
+                                    newGroup.SourceId = groupSource;
                                     outlookAppointmentDictionary.Add(groupSource.ToLower(), newGroup);
                                 }
                                 outlookActivity.Group = outlookAppointmentDictionary[groupSource.ToLower()];
@@ -136,8 +136,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             }
                             else
                             {
-                                outlookActivity.StartTime = ((from > start) ? from : start);
-                                outlookActivity.EndTime = ((to < finish) ? to : finish);
+                                outlookActivity.StartTime = from > start ? from : start;
+                                outlookActivity.EndTime = to < finish ? to : finish;
                             }
                             outlookActivities.Add(outlookActivity);
                         }
@@ -199,14 +199,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     {
                         result.Add(new OutlookCalendarFolder()
                         {
-                            Name = (String.IsNullOrEmpty(prefix)) ? folderName.ToString() : prefix + " / " + ((folderName != null) ? folderName.ToString() : null),
+                            Name = String.IsNullOrEmpty(prefix) ? folderName.ToString() : prefix + " / " + folderName?.ToString(),
                             Id = Invoke(folder, "EntryID", BindingFlags.GetProperty).ToString()
                         });
                     }
 
                     var subFolders = Invoke(folder, "Folders", BindingFlags.GetProperty);
                     if ((int)defaultItemType == 1 || level <= 1)
-                        AddSubFolders(result, (String.IsNullOrEmpty(prefix)) ? folderName.ToString() : prefix + " / " + ((folderName != null) ? folderName.ToString() : null), subFolders, level + 1);
+                        AddSubFolders(result, String.IsNullOrEmpty(prefix) ? folderName.ToString() : prefix + " / " + folderName?.ToString(), subFolders, level + 1);
                     Marshal.ReleaseComObject(subFolders);
                 }
                 catch (Exception x)

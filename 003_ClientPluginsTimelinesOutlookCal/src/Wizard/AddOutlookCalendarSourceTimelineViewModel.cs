@@ -18,8 +18,7 @@ using System.Windows;
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard;
 
-public class
-	AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEditorWizardState>
+public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEditorWizardState>
 {
 	private readonly ITimelineFactory timelineFactory;
 	private readonly ITimelineEntityFactory timelineEntityFactory;
@@ -40,14 +39,13 @@ public class
 
 		set
 		{
-			bool flag = updateInterval == value;
-			if (flag)
+			if (updateInterval == value)
 			{
 				return;
 			}
 
 			updateInterval = value;
-			base.OnPropertyChanged("UpdateInterval");
+			OnPropertyChanged(nameof(UpdateInterval));
 		}
 	}
 
@@ -60,14 +58,13 @@ public class
 
 		set
 		{
-			bool flag = title == value;
-			if (flag)
+			if (title == value)
 			{
 				return;
 			}
 
 			title = value;
-			base.OnPropertyChanged("Title");
+			OnPropertyChanged(nameof(Title));
 		}
 	}
 
@@ -80,14 +77,13 @@ public class
 
 		set
 		{
-			bool flag = outlookCalendars == value;
-			if (flag)
+			if (outlookCalendars == value)
 			{
 				return;
 			}
 
 			outlookCalendars = value;
-			base.OnPropertyChanged("OutlookCalendars");
+			OnPropertyChanged(nameof(OutlookCalendars));
 		}
 	}
 
@@ -100,14 +96,13 @@ public class
 
 		set
 		{
-			bool flag = connectionStatusVisible == value;
-			if (flag)
+			if (connectionStatusVisible == value)
 			{
 				return;
 			}
 
 			connectionStatusVisible = value;
-			base.OnPropertyChanged("ConnectionStatusVisible");
+			OnPropertyChanged(nameof(ConnectionStatusVisible));
 		}
 	}
 
@@ -120,14 +115,13 @@ public class
 
 		set
 		{
-			bool flag = error == value;
-			if (flag)
+			if (error == value)
 			{
 				return;
 			}
 
 			error = value;
-			base.OnPropertyChanged("Error");
+			OnPropertyChanged(nameof(Error));
 		}
 	}
 
@@ -135,18 +129,7 @@ public class
 	{
 		get
 		{
-			bool flag = OutlookCalendars == null;
-			bool result;
-			if (flag)
-			{
-				result = false;
-			}
-			else
-			{
-				result = (OutlookCalendars.Count > 1);
-			}
-
-			return result;
+			return OutlookCalendars != null && OutlookCalendars.Count > 1;
 		}
 	}
 
@@ -159,14 +142,13 @@ public class
 
 		set
 		{
-			bool flag = useCategories == value;
-			if (flag)
+			if (useCategories == value)
 			{
 				return;
 			}
 
 			useCategories = value;
-			base.OnPropertyChanged("UseCategories");
+			OnPropertyChanged(nameof(UseCategories));
 		}
 	}
 
@@ -175,10 +157,10 @@ public class
 		this.timelineFactory = timelineFactory;
 		this.timelineEntityFactory = timelineEntityFactory;
 		this.globalAppSettings = globalAppSettings;
-		base.Name = Translation.Current["AddOutlookCalendarSource.TimelineName"];
+		Name = Translation.Current["AddOutlookCalendarSource.TimelineName"];
 		Title = Translation.Current["AddOutlookCalendarSource.TimelineName"];
 		UpdateInterval = "600";
-		base.HelpTopic = WebTopics.HelpAddOutlookTimeline;
+		HelpTopic = WebTopics.HelpAddOutlookTimeline;
 		UseCategories = true;
 	}
 
@@ -195,67 +177,58 @@ public class
 		}
 		catch (Exception error)
 		{
-			ViewHelper.ShowError(base.WindowHost, error);
+			ViewHelper.ShowError(WindowHost, error);
 			OnCloseRequested(MessageButtons.Cancel);
 			return;
 		}
 
-		bool flag = OutlookCalendars.Count == 1;
-		if (flag)
+		if (OutlookCalendars.Count == 1)
 		{
 			OutlookCalendars[0].IsChecked = true;
 		}
 
-		bool flag2 = base.State.EditedTimeline != null;
-		if (flag2)
+		if (State.EditedTimeline != null)
 		{
 			foreach (OutlookCalendarModelItem item in from a in OutlookCalendars
-													  where ((OutlookCalendarTimeline)base.State.EditedTimeline).OutlookCalendars.Any((OutlookCalendar b) => b.OutlookCalendarId == a.OutlookCalendarFolder.Id)
+													  where ((OutlookCalendarTimeline)State.EditedTimeline).OutlookCalendars.Any(b => b.OutlookCalendarId == a.OutlookCalendarFolder.Id)
 													  select a)
 			{
 				item.IsChecked = true;
 			}
 
-			Title = ((!string.IsNullOrEmpty(base.State.EditedTimeline.DisplayName)) ? base.State.EditedTimeline.DisplayName : Translation.Current["AddOutlookCalendarSource.TimelineName"]);
-			UpdateInterval = base.State.EditedTimeline.UpdateInterval.TotalSeconds.ToString();
-			UseCategories = ((OutlookCalendarTimeline)base.State.EditedTimeline).UseCategories;
+			Title = !string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? State.EditedTimeline.DisplayName : Translation.Current["AddOutlookCalendarSource.TimelineName"];
+			UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString();
+			UseCategories = ((OutlookCalendarTimeline)State.EditedTimeline).UseCategories;
 		}
 
-		OnPropertyChanged("MultipleCalendars");
+		OnPropertyChanged(nameof(MultipleCalendars));
 	}
 
 	public override Task<bool> CanMoveToNextPage()
 	{
-		return Task.Run(() => Application.Current.Dispatcher.Invoke(delegate
+		return Task.Run(() => Application.Current.Dispatcher.Invoke(() =>
 		{
-			bool result;
-			if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out var _))
+			if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
 			{
 				UpdateInterval = "600";
 			}
 
 			if (SaveTimeline())
 			{
-				result = true;
-			}
-			else
-			{
-				ConnectionStatusVisible = true;
-				result = false;
+				return true;
 			}
 
-			return result;
+			ConnectionStatusVisible = true;
+			return false;
 		}));
 	}
 
-	private int GetColor(string Id)
+	private int GetColor(string id)
 	{
-		bool flag = base.State.EditedTimeline != null;
-		if (flag)
+		if (State.EditedTimeline != null)
 		{
-			OutlookCalendar outlookCalendar = ((OutlookCalendarTimeline)base.State.EditedTimeline).OutlookCalendars.SingleOrDefault((OutlookCalendar a) => a.OutlookCalendarId == Id);
-			bool flag2 = outlookCalendar != null;
-			if (flag2)
+			OutlookCalendar outlookCalendar = ((OutlookCalendarTimeline)State.EditedTimeline).OutlookCalendars.SingleOrDefault(a => a.OutlookCalendarId == id);
+			if (outlookCalendar != null)
 			{
 				return outlookCalendar.Color;
 			}
@@ -268,7 +241,7 @@ public class
 	{
 		try
 		{
-			List<OutlookCalendar> list = (from a in OutlookCalendars
+			List<OutlookCalendar> calendars = (from a in OutlookCalendars
 										  where a.IsChecked
 										  select new OutlookCalendar
 										  {
@@ -276,37 +249,36 @@ public class
 											  OutlookCalendarId = a.OutlookCalendarFolder.Id,
 											  Color = GetColor(a.OutlookCalendarFolder.Id)
 										  }).ToList();
-			bool flag = list.Count == 0;
-			if (flag)
+			if (calendars.Count == 0)
 			{
 				return false;
 			}
 
-			OutlookCalendarTimeline create;
-			bool isNew = base.State.EditedTimeline == null;
+			OutlookCalendarTimeline timeline;
+			bool isNew = State.EditedTimeline == null;
 			if (isNew)
 			{
-				create = (OutlookCalendarTimeline)timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, "OutlookCalendar");
-				create.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
+				timeline = (OutlookCalendarTimeline)timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, "OutlookCalendar");
+				timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
 			}
 			else
 			{
-				create = (OutlookCalendarTimeline)base.State.EditedTimeline;
+				timeline = (OutlookCalendarTimeline)State.EditedTimeline;
 			}
 
-			create.DisplayName = (string.IsNullOrEmpty(Title) ? Translation.Current["AddOutlookCalendarSource.TimelineName"] : Title);
-			create.UpdateInterval = TimeSpan.FromSeconds((double)((!string.IsNullOrEmpty(UpdateInterval)) ? int.Parse(UpdateInterval) : 600));
-			create.SourceAddress = "";
-			create.UseCategories = UseCategories;
-			create.OutlookCalendars = list;
+			timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["AddOutlookCalendarSource.TimelineName"] : Title;
+			timeline.UpdateInterval = TimeSpan.FromSeconds(!string.IsNullOrEmpty(UpdateInterval) ? int.Parse(UpdateInterval) : 600);
+			timeline.SourceAddress = "";
+			timeline.UseCategories = UseCategories;
+			timeline.OutlookCalendars = calendars;
 			if (isNew)
 			{
-				OutlookCalendarImporter.GetEvents(list, UseCategories, () => timelineEntityFactory.Create<Group>(create), () => timelineEntityFactory.Create<Activity>(create), Clock.Now().Date, Clock.Now().AddDays(1).Date, globalAppSettings.GetSnapshot().GetDayStartShift());
-				base.State.AddTimeline(create);
+				OutlookCalendarImporter.GetEvents(calendars, UseCategories, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), Clock.Now().Date, Clock.Now().AddDays(1).Date, globalAppSettings.GetSnapshot().GetDayStartShift());
+				State.AddTimeline(timeline);
 			}
 			else
 			{
-				base.State.UpdateTimeline(create);
+				State.UpdateTimeline(timeline);
 			}
 
 			return true;
