@@ -11,7 +11,7 @@ namespace Plugins.AutoCAD;
 [DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.ByDocumentName)]
 public class AutoCADRetriever : DocumentRetreiverBase
 {
-	private const uint RpcCallRejected = 2147549450u;
+	private const uint RpcServerCallRetryLater = 0x8001010Au;
 
 	private readonly Dictionary<string, DocumentInfo> _documentInfoDict = new();
 
@@ -27,7 +27,7 @@ public class AutoCADRetriever : DocumentRetreiverBase
 				_documentInfoDict[application.WindowTitle] = documentInfo;
 			return documentInfo;
 		}
-		catch (COMException e) when ((uint)e.HResult == RpcCallRejected)
+		catch (COMException e) when ((uint)e.HResult == RpcServerCallRetryLater)
 		{
 			return _documentInfoDict.GetValueOrDefault(application.WindowTitle);
 		}
@@ -47,14 +47,12 @@ public class AutoCADRetriever : DocumentRetreiverBase
  			var documentName = ReflectionDynamicWrapperExtension.ToDynamicWrapper(activeDocument).FullName;
  
  			if (string.IsNullOrEmpty(documentName)) return null;
-			var documentInfo = new DocumentInfo()
+			return new DocumentInfo
 			{
 				DocumentGroupName = Path.GetFileNameWithoutExtension(documentName),
                 DocumentName = documentName,
 				DocumentType = "CAD"
 			};
-
-			return documentInfo;
 		}
 		finally
 		{

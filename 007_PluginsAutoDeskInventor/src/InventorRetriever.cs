@@ -45,8 +45,6 @@ public class InventorRetriever : DocumentRetreiverBase
 
     private DocumentInfo? GetInfo()
     {
-        DocumentInfo? documentInfo = null;
-
         dynamic? app = null;
         try
         {
@@ -59,13 +57,12 @@ public class InventorRetriever : DocumentRetreiverBase
                 return null;
             }
 
-            documentInfo = new DocumentInfo
+            return new DocumentInfo
             {
                 DocumentGroupName = Path.GetDirectoryName(fileName),
                 DocumentName = fileName,
                 DocumentType = "AutoDesk",
             };
-            return documentInfo;
         }
         finally
         {
