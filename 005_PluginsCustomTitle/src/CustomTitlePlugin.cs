@@ -25,7 +25,7 @@ public class CustomTitlePlugin : IDisposable
 		var snapshot = appSettings.GetSnapshot();
 
 		EnsureCustomRulesFileExists( Path.Combine( snapshot.DataDir(), "LEGACY_RULES_FILE" ), customTitleRetreiver.GetLocalRulesFilePath() );
-		CleanLocalRulesFile( customTitleRetreiver.GetLocalRulesFilePath() );
+		WriteLocalRulesFileIfMissing( customTitleRetreiver.GetLocalRulesFilePath() );
 
 
 		this.customTitleRetreiver = customTitleRetreiver;
@@ -83,7 +83,7 @@ public class CustomTitlePlugin : IDisposable
 		}
 	}
 
-	private void CleanLocalRulesFile( string customRulesFile )
+	private void WriteLocalRulesFileIfMissing( string customRulesFile )
 	{
 		try
 		{

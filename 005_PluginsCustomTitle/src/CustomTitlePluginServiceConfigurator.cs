@@ -16,14 +16,12 @@ public class CustomTitlePluginServiceConfigurator : IServiceConfigurator
 
 	public void ConfigureServices( IServiceCollection services )
 	{
-		CustomTitleRetreiver internalCustomTitleRetreiver;
-
 		var jumpListRecentFileRetriever = new JumpListRecentFileRetriever();
 
-		internalCustomTitleRetreiver = new CustomTitleRetreiver( pluginContext.AssemblyDir, pluginContext.ContentDir, jumpListRecentFileRetriever );
-		services.AddSingleton<IDocumentRetreiver>( internalCustomTitleRetreiver );
+		var customTitleRetreiver = new CustomTitleRetreiver( pluginContext.AssemblyDir, pluginContext.ContentDir, jumpListRecentFileRetriever );
+		services.AddSingleton<IDocumentRetreiver>( customTitleRetreiver );
 
 		services.AddSingleton( jumpListRecentFileRetriever );
-		services.AddSingleton( internalCustomTitleRetreiver );
+		services.AddSingleton( customTitleRetreiver );
 	}
 }

@@ -140,8 +140,8 @@ namespace Plugins.CustomTitle
 						if (jumpListRecentFileRetriever.IsEnabled)
 						{
 							var recentDocument = jumpListRecentFileRetriever.GetRecentFilePathDocument(documentGroupName, application.ProcessId.Value);
-							recentFilePath = recentDocument.Item1;
-							var success = recentDocument.Item2;
+							recentFilePath = recentDocument.path;
+							var success = recentDocument.success;
 
 							document = new DocumentInfo
 							{
@@ -250,14 +250,14 @@ namespace Plugins.CustomTitle
 					.Where(i => !i.StartsWith(CustomTitlePlugin.RulesCommentLinesStartWith) && (i.IndexOfAny(new[] { '\t' }) > 0))
 					.Select(i =>
 					{
-						var strArray1 = i.Split('\t');
+						var columns = i.Split('\t');
 						return new RuleEntry
 						{
-							ProcessName = strArray1[0].Trim(),
-							TitlePattern = strArray1[1].Trim(),
-							TitleReplacement = GetRuleField(strArray1, 4),
-							DocumentPattern = GetRuleField(strArray1, 6),
-							DocumentReplacement = GetRuleField(strArray1, 7)
+							ProcessName = columns[0].Trim(),
+							TitlePattern = columns[1].Trim(),
+							TitleReplacement = GetRuleField(columns, 4),
+							DocumentPattern = GetRuleField(columns, 6),
+							DocumentReplacement = GetRuleField(columns, 7)
 						};
 					})
 					.ToArray();
@@ -276,10 +276,10 @@ namespace Plugins.CustomTitle
 				return null;
 			}
 
-			var trimFormatString = array[index]?.Trim();
-			if (trimFormatString != null && !string.IsNullOrEmpty(trimFormatString))
+			var field = array[index]?.Trim();
+			if (field != null && !string.IsNullOrEmpty(field))
 			{
-				return trimFormatString;
+				return field;
 			}
 
 			return null;

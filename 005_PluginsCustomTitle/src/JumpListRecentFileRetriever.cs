@@ -25,13 +25,13 @@ public class JumpListRecentFileRetriever {
     /// Jump-list files whose app ID (the file name without extension) is in this list are never
     /// loaded.
     /// </summary>
-    private readonly string[] knownAppIds = ["F01B4D095CFDCC53", "5d6638f6b4979284"];
+    private readonly string[] excludedAppIds = ["F01B4D095CFDCC53", "5d6638f6b4979284"];
 
     /// <summary>
     /// Parsed jump lists keyed by app ID, each with the file write time it was loaded from.
     /// </summary>
     private readonly Dictionary<string, AutomaticDestinationWithTimestamp> _cachedAutomaticDestinations = [];
-    private readonly LruCache<int, string> _cachedDocumentList = new(11, TimeSpan.FromHours(1));
+    private readonly LruCache<int, string> _cachedAppIds = new(11, TimeSpan.FromHours(1));
     private readonly object _lock = new object();
     private bool _encodingRegistered;
 
@@ -55,7 +55,7 @@ public class JumpListRecentFileRetriever {
                 ? GetNewestAutomaticDestination(cachedDestination, folderPath)
                 : GetNewestAutomaticDestination(folderPath);
             if (!result.IsNull()) {
-                _cachedDocumentList[processId] = result.appId!;
+                _cachedAppIds[processId] = result.appId!;
             }
             return (result.filePath, true);
         } catch (Exception e) {
@@ -67,9 +67,9 @@ public class JumpListRecentFileRetriever {
     /// <summary>
     /// Refreshes all relevant files, then searches every cached jump list.
     /// </summary>
-    private (string? appId, string? filePath, DateTimeOffset? lastVisited) GetNewestAutomaticDestination(string filePath) {
+    private (string? appId, string? filePath, DateTimeOffset? lastVisited) GetNewestAutomaticDestination(string folderPath) {
         CacheFileIfNeeded();
-        return GetDocumentPath(filePath, [.. _cachedAutomaticDestinations.Values]);
+        return GetDocumentPath(folderPath, [.. _cachedAutomaticDestinations.Values]);
     }
 
     /// <summary>
@@ -77,39 +77,39 @@ public class JumpListRecentFileRetriever {
     /// nothing falls back to the full refresh and search.
     /// </summary>
     private (string? appId, string? filePath, DateTimeOffset? lastVisited) GetNewestAutomaticDestination(
-        AutomaticDestinationWithTimestamp? destination, string filePath) {
+        AutomaticDestinationWithTimestamp? destination, string folderPath) {
         CacheFileIfNeeded(destination);
-        var result = GetDocumentPath(filePath, destination);
+        var result = GetDocumentPath(folderPath, destination);
         if (!result.IsNull()) {
             return result;
         }
-        return GetNewestAutomaticDestination(filePath);
+        return GetNewestAutomaticDestination(folderPath);
     }
 
     /// <summary>
-    /// The string stored under the id is used as the key into the jump-list cache, and an unknown
-    /// id or key yields null.
+    /// The app ID stored under the process id is used as the key into the jump-list cache, and an
+    /// unknown process id or app ID yields null.
     /// </summary>
-    private AutomaticDestinationWithTimestamp? GetCachedAutomaticDestination(int id) {
-        var path = _cachedDocumentList.GetValueOrDefault(id);
-        if (path is null) {
+    private AutomaticDestinationWithTimestamp? GetCachedAutomaticDestination(int processId) {
+        var appId = _cachedAppIds.GetValueOrDefault(processId);
+        if (appId is null) {
             return null;
         }
-        return _cachedAutomaticDestinations.GetValueOrDefault(path);
+        return _cachedAutomaticDestinations.GetValueOrDefault(appId);
     }
 
     /// <summary>
-    /// Flattens all entries with their app ID and keeps those whose path contains filePath
+    /// Flattens all entries with their app ID and keeps those whose path contains folderPath
     /// case-insensitively. It orders them newest LastModified first and takes the first whose path
     /// passes IsDirectChildPath. When nothing matches, all three parts are null.
     /// </summary>
-    private (string? appId, string? filePath, DateTimeOffset? lastVisited) GetDocumentPath(string filePath,
+    private (string? appId, string? filePath, DateTimeOffset? lastVisited) GetDocumentPath(string folderPath,
         params AutomaticDestinationWithTimestamp[] destinations) {
-        var destination = destinations
+        var newest = destinations
             .SelectMany(destination => destination.AutomaticDestination.DestListEntries
                 .Select(entry => new { Entry = entry, AppId = destination.AutomaticDestination.AppId.AppId })
             )
-            .Where(entry => entry.Entry.Path.Contains(filePath, StringComparison.OrdinalIgnoreCase))
+            .Where(entry => entry.Entry.Path.Contains(folderPath, StringComparison.OrdinalIgnoreCase))
             .Select(entry => {
                 // If building the projection throws, the entry becomes null and the next Where
                 // drops it, so the search continues.
@@ -125,12 +125,12 @@ public class JumpListRecentFileRetriever {
                 }
             })
             .Where(entry => entry is not null)
-            .OrderByDescending(destination => destination.LastModified)
+            .OrderByDescending(entry => entry.LastModified)
             .ToArray()
-            .FirstOrDefault(entry => IsDirectChildPath(entry.Path, filePath));
-        var appId = destination?.AppId;
-        var path = destination?.Path;
-        DateTimeOffset? lastViewed = destination is not null ? destination.LastModified : null;
+            .FirstOrDefault(entry => IsDirectChildPath(entry.Path, folderPath));
+        var appId = newest?.AppId;
+        var path = newest?.Path;
+        DateTimeOffset? lastViewed = newest is not null ? newest.LastModified : null;
         return new(appId, path, lastViewed);
     }
 
@@ -173,11 +173,11 @@ public class JumpListRecentFileRetriever {
                 new AutomaticDestinationWithTimestamp(automaticDestination, currentFile.Timestamp);
         }
         // clean up
-        var pathsToRemove = _cachedAutomaticDestinations.Values.Where(IsOlderThanCachePeriod).Select(dest => dest.AutomaticDestination.AppId.AppId).ToArray();
+        var appIdsToRemove = _cachedAutomaticDestinations.Values.Where(IsOlderThanCachePeriod).Select(dest => dest.AutomaticDestination.AppId.AppId).ToArray();
         // Stale app IDs are collected into an array first because the dictionary can't be changed
         // while its Values are being enumerated.
-        foreach (var path in pathsToRemove) {
-            _cachedAutomaticDestinations.Remove(path);
+        foreach (var appId in appIdsToRemove) {
+            _cachedAutomaticDestinations.Remove(appId);
         }
     }
 
@@ -221,7 +221,7 @@ public class JumpListRecentFileRetriever {
 
     private bool IsRelevantFile(CandidateFile currentFile) {
         return currentFile.Timestamp > DateTime.Today.Subtract(retentionPeriod) &&
-               knownAppIds.Contains(currentFile.AppId) == false;
+               excludedAppIds.Contains(currentFile.AppId) == false;
     }
 
     /// <summary>
