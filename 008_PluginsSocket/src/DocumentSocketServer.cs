@@ -36,7 +36,7 @@ public class DocumentSocketServer
 
         StartServer();
         var timer = new System.Timers.Timer();
-        timer.Elapsed += Removetimeouts;
+        timer.Elapsed += RestartServerIfNotListening;
         timer.Interval = 60000;
         timer.AutoReset = true;
         timer.Start();
@@ -53,28 +53,26 @@ public class DocumentSocketServer
     private static DocumentInfo GetDocument(BrowserMessage browserMessage)
     {
         if (browserMessage.DocumentType == null)
-            return getFromUrl(browserMessage);
+            return GetFromUrl(browserMessage);
 
         var documentType = browserMessage.DocumentType;
         var documentName = browserMessage.DocumentName;
         if (documentName == null)
             documentName = ParseDocumentName(browserMessage.Document, documentType);
-        var finalDocumentname = documentName;
-        if (finalDocumentname == null)
+        if (documentName == null)
             return null;
         var documentGroup = browserMessage.DocumentGroup;
         if (documentGroup == null)
-            documentGroup = ParseDocumentGroupName(finalDocumentname, documentType);
-        var finalDocumentGroup = documentGroup;
+            documentGroup = ParseDocumentGroupName(documentName, documentType);
         return new DocumentInfo()
         {
-            DocumentGroupName = finalDocumentGroup,
-            DocumentName = finalDocumentname,
+            DocumentGroupName = documentGroup,
+            DocumentName = documentName,
             DocumentType = documentType,
             Title = browserMessage.Title,
         };
 
-        static DocumentInfo getFromUrl(BrowserMessage browserMessage)
+        static DocumentInfo GetFromUrl(BrowserMessage browserMessage)
         {
             browserMessage.Document = browserMessage.Url;
             browserMessage.DocumentType = "Website";
@@ -122,7 +120,7 @@ public class DocumentSocketServer
         browserMessage ??= DocumentCacheByProcessName.GetValueOrDefault(_mapProcessNames.GetValueOrDefault(processName.ToLower())?.ToLower() ?? processName.ToLower());
         return browserMessage;
     }
-    private void Removetimeouts(object sender, System.Timers.ElapsedEventArgs e)
+    private void RestartServerIfNotListening(object sender, System.Timers.ElapsedEventArgs e)
     {
         if (_webSocketServer?.IsListening != true)
             StartServer();
@@ -135,7 +133,6 @@ public class DocumentSocketServer
     private void StartServer()
     {
         _webSocketServer = new WebSocketServer(System.Net.IPAddress.Loopback, _port);
-        _webSocketServer.KeepClean = true;
         _webSocketServer.KeepClean = false;
         _webSocketServer.AddWebSocketService<DocumentExtension>("/document");
         _webSocketServer.Log.Level = LogLevel.Debug;
