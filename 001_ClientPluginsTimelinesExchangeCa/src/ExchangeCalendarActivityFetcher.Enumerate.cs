@@ -23,7 +23,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 				var activities = ExchangeCalendarImporter.GetEvents(exchangeTimeline, createGroup, createActivity,
 					WindowsDayStartShiftHelper.AsStartDateTime(day, dayStartShift),
 					WindowsDayStartShiftHelper.AsEndDateTime(day, dayStartShift),
-					office365CalendarService, iIpe.Decrypt, dayStartShift);
+					office365CalendarService, passwordEncryption.Decrypt, dayStartShift);
 				foreach (var activity in activities)
 					yield return activity;
 			}

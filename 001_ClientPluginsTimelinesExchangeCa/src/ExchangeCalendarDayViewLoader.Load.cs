@@ -29,7 +29,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 						var activities = ExchangeCalendarImporter.GetEvents(exchangeTimeline,
 							() => timelineEntityFactory.Create<Group>(timeline),
 							() => timelineEntityFactory.Create<Activity>(timeline),
-							fromLocalTime, toLocalTime, office365CalendarService, iIpe.Decrypt,
+							fromLocalTime, toLocalTime, office365CalendarService, passwordEncryption.Decrypt,
 							globalAppSettings.GetSnapshot(null, false).GetDayStartShift());
 						onLoadComplete(new[] { timeline }.ToDictionary(t => t, t => new DayViewLoadResult(activities, new Folder[0], null)), null);
 					}

@@ -14,17 +14,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 		private readonly ITimelineEntityFactory timelineEntityFactory;
 		private readonly Office365Credentials credentials;
 		private readonly Office365CalendarService office365CalendarService;
-		private readonly IPE iIpe;
+		private readonly IPE passwordEncryption;
 		private readonly GlobalAppSettings globalAppSettings;
 
 		public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory,
-			Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe,
+			Office365Credentials credentials, Office365CalendarService office365CalendarService, IPE passwordEncryption,
 			GlobalAppSettings globalAppSettings)
 		{
 			this.timelineEntityFactory = timelineEntityFactory;
 			this.credentials = credentials;
-			this.office365CalendarService = office365CalenderService;
-			this.iIpe = iIpe;
+			this.office365CalendarService = office365CalendarService;
+			this.passwordEncryption = passwordEncryption;
 			this.globalAppSettings = globalAppSettings;
 		}
 

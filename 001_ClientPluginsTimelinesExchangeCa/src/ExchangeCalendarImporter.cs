@@ -13,7 +13,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 public static class ExchangeCalendarImporter
 {
     public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup,
-        Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalenderService,
+        Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalendarService,
         Func<string, string> decryptPassword, TimeSpan dayStartShift)
     {
         if (timeline.Properties.TryGetValue(nameof(ExchangeCalendarTimelineViewModel.EncryptedPassword), out var password))
@@ -29,9 +29,9 @@ public static class ExchangeCalendarImporter
 
         if (timeline.AccessToken != null)
         {
-            var data = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline)
+            var data = office365CalendarService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline)
                 .ToArrayAsync().Result;
-            var selectedTimezone = office365CalenderService.GetTimezoneSetting(timeline).Result;
+            var selectedTimezone = office365CalendarService.GetTimezoneSetting(timeline).Result;
 
             return GetEvents(getNewActivity, getNewGroup, data, from, to, dayStartShift, selectedTimezone,
                 timeline.SelectedCalendars.IsNullOrEmpty());

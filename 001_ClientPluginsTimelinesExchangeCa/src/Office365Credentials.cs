@@ -9,7 +9,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 {
     public class Office365Credentials
     {
-        internal System.DateTimeOffset ValidUntilUtc { get; private set; } = DateTimeOffset.MinValue;
+        internal DateTimeOffset ValidUntilUtc { get; private set; } = DateTimeOffset.MinValue;
         internal string? AccessToken { get; private set; } = default;
         internal string? Email { get; private set; } = default;
         internal byte[]? SerializedTokenCache { get; private set; } = default;

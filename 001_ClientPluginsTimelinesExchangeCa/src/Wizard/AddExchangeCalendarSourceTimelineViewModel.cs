@@ -148,12 +148,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 		}
 
 		public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, Office365Credentials credentials,
-			Office365Authentication authentication, Office365CalendarService office365CalenderService)
+			Office365Authentication authentication, Office365CalendarService office365CalendarService)
 		{
 			this.timelineFactory = timelineFactory;
 			this.credentials = credentials;
 			this.authentication = authentication;
-			this.office365Calendar = office365CalenderService;
+			this.office365Calendar = office365CalendarService;
 
 			Name = Translation.Current["Add Exchange calendar"];
 			Title = Translation.Current["Add Exchange calendar"];
@@ -207,7 +207,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 			catch (Exception x)
 			{
 				Error = x;
-				Application.Current.Dispatcher.Invoke(ServiceErrorDialog);
+				Application.Current.Dispatcher.Invoke(EnableTestConnectionCommand);
 				ApplicationLog.WriteError(x);
 				ConnectionStatusVisible = true;
 				CalendarListVisible = false;
@@ -325,7 +325,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 			}
 		}
 
-		bool ServiceErrorDialog()
+		bool EnableTestConnectionCommand()
 		{
 			return TestConnectionCommand.CanExecute = true;
 		}
