@@ -269,14 +269,14 @@ namespace Plugins.CustomTitle
 			}
 		}
 		
-		internal static string GetRuleField(string[] array, int index)
+		internal static string GetRuleField(string[] columns, int index)
 		{
-			if (array.Length <= index)
+			if (columns.Length <= index)
 			{
 				return null;
 			}
 
-			var field = array[index]?.Trim();
+			var field = columns[index]?.Trim();
 			if (field != null && !string.IsNullOrEmpty(field))
 			{
 				return field;
