@@ -32,9 +32,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public Task<UserCredential> GetCredentialsAsync(string key, CancellationToken cancellationToken) =>
             GoogleWebAuthorizationBroker.AuthorizeAsync(Secrets, [CalendarService.Scope.CalendarReadonly], key, cancellationToken, dataStore);
 
-        public async Task<GoogleCalendarListItem[]> GetCalendarList(string key)
+        public async Task<GoogleCalendarListItem[]> GetCalendarList(string key) => await GetCalendarList(await CreateService(key));
+
+        private static async Task<GoogleCalendarListItem[]> GetCalendarList(CalendarService service)
         {
-            var service = await CreateService(key);
             var calendars = await service.CalendarList.List().ExecuteAsync();
             return calendars.Items.Select(c => new GoogleCalendarListItem
             {
@@ -48,7 +49,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public async Task<IEnumerable<CalendarWithEvents>> GetCalendarEvents(string key, DateTime from, DateTime to, string[] calendarIds)
         {
             var service = await CreateService(key);
-            var calendars = (await service.CalendarList.List().ExecuteAsync()).Items.Where(c => calendarIds.Contains(c.Id));
+            var calendars = (await GetCalendarList(service)).Where(c => calendarIds.Contains(c.Id));
             var result = new List<CalendarWithEvents>();
             foreach (var calendar in calendars)
             {
@@ -68,8 +69,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 result.Add(new CalendarWithEvents
                 {
                     Id = calendar.Id,
-                    Title = calendar.SummaryOverride ?? calendar.Summary,
-                    Color = ColorHelper.ToRgb(calendar.BackgroundColor ?? "#6794EB"),
+                    Title = calendar.Name,
+                    Color = ColorHelper.ToRgb(calendar.Color ?? "#6794EB"),
                     CalendarEvents = events
                 });
             }
