@@ -194,19 +194,20 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 {
                     var defaultItemType = Invoke(folder, "DefaultItemType", BindingFlags.GetProperty);
                     var folderName = Invoke(folder, "Name", BindingFlags.GetProperty);
+                    var folderPath = String.IsNullOrEmpty(prefix) ? folderName.ToString() : prefix + " / " + folderName?.ToString();
 
                     if ((int)defaultItemType == 1)
                     {
                         result.Add(new OutlookCalendarFolder()
                         {
-                            Name = String.IsNullOrEmpty(prefix) ? folderName.ToString() : prefix + " / " + folderName?.ToString(),
+                            Name = folderPath,
                             Id = Invoke(folder, "EntryID", BindingFlags.GetProperty).ToString()
                         });
                     }
 
                     var subFolders = Invoke(folder, "Folders", BindingFlags.GetProperty);
                     if ((int)defaultItemType == 1 || level <= 1)
-                        AddSubFolders(result, String.IsNullOrEmpty(prefix) ? folderName.ToString() : prefix + " / " + folderName?.ToString(), subFolders, level + 1);
+                        AddSubFolders(result, folderPath, subFolders, level + 1);
                     Marshal.ReleaseComObject(subFolders);
                 }
                 catch (Exception x)
